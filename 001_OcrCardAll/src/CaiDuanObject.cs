@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using OcrCardAll.User;
 using System.Windows;
 using System.Windows.Controls;
 

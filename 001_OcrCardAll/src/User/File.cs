@@ -15,11 +15,13 @@ namespace OcrCardAll.User
         public static string PName = Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().GetName().Name);
         public static string Value = "V" + System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(Data).Assembly.Location).FileVersion;
 
-        public static string UpUrl = "https://soft.ocrcloud.example/dll/";
-        public static string siteurl = "https://it.ocrcloud.example/";
-        public static string webSocke = "ws://it.ocrcloud.example";
+        // The environment setting OCRCARDALL_SERVICE (e.g. http://127.0.0.1:8090/) points every service address at a server on this machine.
+        public static string service = Environment.GetEnvironmentVariable("OCRCARDALL_SERVICE");
+        public static string UpUrl = service != null ? service + "dll/" : "https://soft.ocrcloud.example/dll/";
+        public static string siteurl = service ?? "https://it.ocrcloud.example/";
+        public static string webSocke = service != null ? "ws://" + new Uri(service).Host : "ws://it.ocrcloud.example";
         public static string otherLoginurl = siteurl;
-        public static string ossurl = "http://oss.ocrcloud.example/";
+        public static string ossurl = service ?? "http://oss.ocrcloud.example/";
         public static string sign_CS = siteurl + "user/lib/alisdk/oss/php/sign_CS_mkey.php";
         public static string objectName = "ocrdir/";
         public static string ocrpcdir = siteurl + "user/lib/";

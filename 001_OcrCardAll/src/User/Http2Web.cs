@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OcrCardAll.Properties;
@@ -60,7 +59,7 @@ namespace OcrCardAll.User
             string userAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64; OcrcardAll.exe)";
             string value = "888";
             string servername = "888";
-            string siteurl = "https://it.example/";
+            string siteurl = Data.service ?? "https://it.example/";
 
             if (mid != "8899")
             { //8899为OcrID出问题时的标识
@@ -745,7 +744,7 @@ namespace OcrCardAll.User
             string timeGMT = ToGMTString();
             string str = "";
 
-            string ossurl = "http://" + bucketName + "." + gulpFileBucket + "/" + BucketName;
+            string ossurl = Data.service != null ? Data.service + BucketName : "http://" + bucketName + "." + gulpFileBucket + "/" + BucketName;
 
             str = "time1=" + timeGMT + "&content_type=" + content_type
                  + "&varb=" + varb + "&BucketName=" + bucketName + "&fileName=" + BucketName + "&mkey=" + Data.Mkey();

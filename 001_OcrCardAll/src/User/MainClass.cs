@@ -1342,8 +1342,8 @@ namespace OcrCardAll.User
                 // 生成临时的OCR目录下的原始JPG图片
                 savejpg = Path.Combine(Data.JmOcrFile(), fileName + "0.jpg");
                 image = new MagickImage(pathString);
-                int width = image.Width;//获取宽度
-                int height = image.Height;//获取高度
+                int width = (int)image.Width;//获取宽度
+                int height = (int)image.Height;//获取高度
                 if (fileType != ".tif")
                 {
 
@@ -1558,8 +1558,8 @@ namespace OcrCardAll.User
             try
             {
                 image = new MagickImage(picpathname);
-                width = image.Width;//获取宽度
-                height = image.Height;//获取高度
+                width = (int)image.Width;//获取宽度
+                height = (int)image.Height;//获取高度
                 // Images below the size threshold in both dimensions are never checked and return
                 // 0.
                 if (width < Data.maxJpgZip && height < Data.maxJpgZip) { return rateHW; }
@@ -1681,8 +1681,8 @@ namespace OcrCardAll.User
                     waring = F1 + ":图片过大，请勿非法添加";
                 }
                 image = new MagickImage(jpgname);
-                width = image.Width;//获取宽度
-                height = image.Height;//获取高度
+                width = (int)image.Width;//获取宽度
+                height = (int)image.Height;//获取高度
                 image.Dispose();
                 // If the file vanished, FileIfo returns null and the lookup throws into the catch.
                 len = int.Parse(FileIfo(jpgname)["length"]);
@@ -2710,7 +2710,7 @@ namespace OcrCardAll.User
                         if (filePath.EndsWith(".xlsx"))
                         {
                             // Export to Excel
-                            var ret = NpoiClass.ExportCardExcel(queryData, filePath, true);
+                            NpoiClass.ExportCardExcel(queryData, filePath, true);
                         }
                         else if (filePath.EndsWith(".sql"))
                         {

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using static OcrCardAll.HttpEntity;
 
 
 namespace OcrCardAll.User

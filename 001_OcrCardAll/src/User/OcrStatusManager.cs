@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Web;
 using System.Text;
-using static OcrCardAll.MainClass;
+using static OcrCardAll.User.MainClass;
 using static OcrCardAll.User.Data;
 
 namespace OcrCardAll.User

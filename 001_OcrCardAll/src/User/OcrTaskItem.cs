@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Media;
 using System.Linq;
-using static OcrCardAll.MainClass;
+using static OcrCardAll.User.MainClass;
 
 namespace OcrCardAll.User
 {

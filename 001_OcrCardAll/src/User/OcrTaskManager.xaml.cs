@@ -3369,7 +3369,7 @@ namespace OcrCardAll.User
         {
             try
             {
-                OcrCardAll.GetCookie.ApiThrottle.Wait();
+                OcrCardAll.User.GetCookie.ApiThrottle.Wait();
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 request.Timeout = timeoutMs;
@@ -3389,7 +3389,7 @@ namespace OcrCardAll.User
                 var response = wex.Response as HttpWebResponse;
                 if (response != null && (int)response.StatusCode == 429)
                 {
-                    OcrCardAll.GetCookie.ApiThrottle.Backoff(15);
+                    OcrCardAll.User.GetCookie.ApiThrottle.Backoff(15);
                 }
                 System.Diagnostics.Debug.WriteLine("HttpGetSync 失败: " + wex.Message);
                 return null;
@@ -3413,8 +3413,8 @@ namespace OcrCardAll.User
             try
             {
                 string url = $"{Data.get_tasksUrl}?Clear=1&time={GetCurrentTimestampMillis()}";
-                OcrCardAll.GetCookie.ApiThrottle.Wait();
-                string json = OcrCardAll.GetCookie.HttpReturn(url, Data.Cookie());
+                OcrCardAll.User.GetCookie.ApiThrottle.Wait();
+                string json = OcrCardAll.User.GetCookie.HttpReturn(url, Data.Cookie());
                 if (!string.IsNullOrEmpty(json))
                 {
                     var data = SimpleJsonParser.Parse(json);
