@@ -70,6 +70,8 @@ namespace OcrCardAll
                 SplashScreen splash = new SplashScreen("Images/loading.png");
                 splash.Show(true);
                 InitializeComponent();
+                // ConvertPic_Click takes countTxt as a third parameter, so XAML cannot wire it
+                convertPic.Click += (s, e) => ConvertPic_Click(s, null, countTxt);
                 SQLiteCalss.SetDataFileName();
                 SQLiteCalss.CreateImageInfoTable();            // 建表
                 SQLiteCalss.CreateImageInfoBackupTable();      // 建备份表（若不存在）

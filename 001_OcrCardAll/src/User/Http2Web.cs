@@ -109,8 +109,8 @@ namespace OcrCardAll.User
             // 预先读取并处理配置数据
             string jsonStructure = EditFieldsWindow.ReadAllJiegouText();
             jsonStructure = jsonStructure.Trim();
-            string yunbak = System.Text.RegularExpressions.Regex.Replace(Cache.GetCache("Yunbak"), "True", "true");
-            string detect_photo = System.Text.RegularExpressions.Regex.Replace(Cache.GetCache("Detect_photo"), "True", "true");
+            string yunbak = System.Text.RegularExpressions.Regex.Replace(Settings.Default.Yunbak.ToString(), "True", "true");
+            string detect_photo = System.Text.RegularExpressions.Regex.Replace(Settings.Default.Detect_photo.ToString(), "True", "true");
             string url = Data.start_ocrUrl + "&detect_photo=" + detect_photo + "&yunbak=" + yunbak;
             string str = Newtonsoft.Json.JsonConvert.SerializeObject(ossurls);
 
@@ -287,6 +287,8 @@ namespace OcrCardAll.User
         public static bool OcrFileSave(string content, string picpathname, ListView ocrCardlistView, TextBlock datatj ,string ossurl = "")
         {
             string yuanwenjstr = Cache.GetCache("Yuanwenj");
+            // NpoiClass.FigureToBase64 cuts the portrait (照片) out of this picture
+            Cache.UpdateContent("upjpgname", picpathname);
             try
             {
 

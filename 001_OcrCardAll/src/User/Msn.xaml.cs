@@ -341,6 +341,8 @@ namespace OcrCardAll.User
                 Dispatcher.Invoke(delegate
                 {
                     if (_closed) return;
+                    msnPb.Value = percent;
+                    msntxt.Text = text;
                 });
             }
             catch (ObjectDisposedException) { }

@@ -181,6 +181,8 @@ namespace OcrCardAll.User
                         MainClass.WriteLog(MainClass.GetErrLog("兜底全量同步失败", ex2));
                     }
                 }
+                // 首次同步到此结束，之后按本地索引加载
+                _firstSyncDone = true;
 
                 try
                 {
@@ -390,7 +392,7 @@ namespace OcrCardAll.User
             catch { }
 
             if (string.IsNullOrEmpty(jpgUrl) && !string.IsNullOrEmpty(ossJpgName))
-                jpgUrl = "http://oss.example/ocrdir/" + ossJpgName + ".jpg";
+                jpgUrl = Data.ossurl + "ocrdir/" + ossJpgName + ".jpg";
 
             try
             {
@@ -1119,7 +1121,7 @@ namespace OcrCardAll.User
             // A bare object name becomes a full JPEG URL. Values that start with "http" or "/" are
             // kept as they are.
             if (!string.IsNullOrEmpty(ufileurl) && !ufileurl.StartsWith("http") && !ufileurl.StartsWith("/"))
-                ufileurl = "http://oss.example/ocrdir/" + ufileurl + ".jpg";
+                ufileurl = Data.ossurl + "ocrdir/" + ufileurl + ".jpg";
 
             item.JpgUrl = ufileurl;
             // Ossjpg holds only the raw "jpgurl" field, without the image_url/thumb/img fallbacks
@@ -2146,7 +2148,7 @@ namespace OcrCardAll.User
             if (task == null || string.IsNullOrEmpty(task.JpgUrl)) return;
 
             string jpgUrl = task.JpgUrl;
-            jpgUrl = Data.ossurl + $"ocrdir/{jpgUrl}.jpg";
+            if (!jpgUrl.StartsWith("http")) jpgUrl = Data.ossurl + $"ocrdir/{jpgUrl}.jpg";
 
             try
             {

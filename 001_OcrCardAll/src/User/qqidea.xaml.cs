@@ -351,6 +351,18 @@ namespace OcrCardAll.User
                 Console.WriteLine("OtherLoginEx:" + ex2);
                 var path = MainClass.GetDefaultWebBrowserFilePath();
                 MainClass.SetCloseExe(path, true);
+                // 登录组件启动失败时，改用内嵌的登录窗口
+                Loginweb._count++;
+                Loginweb loginweb = new Loginweb(url) { Owner = this };
+                loginweb.ShowDialog();
+                if (loginweb.Result)
+                {
+                    Cache.UpdateContent("out", "ok");
+                    Cache.UpdateContent(Data.getcookie, "ok");
+                    Cache.UpdateContent("getpcid", "");
+                    ChangeTextEvent?.Invoke();
+                    this.Close();
+                }
             }
         }
         public void Start()
