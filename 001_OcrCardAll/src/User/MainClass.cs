@@ -1943,9 +1943,7 @@ namespace OcrCardAll.User
                 // and end the program.
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    DownloadNewFile(Data.AutoUpdater, "Aspose.Pdf.dll", "true");
-                    DownloadNewFile(Data.AutoUpdater, "Aspose.Words.dll", "true");
-                    DownloadNewFile(Data.AutoUpdater, "EntityFramework.dll", "true");
+                    DownloadNewFile(Data.AutoUpdater, "Docnet.Core.dll", "true");
                     DownloadNewFile(Data.AutoUpdater, "ICSharpCode.SharpZipLib.dll", "true");
                     DownloadNewFile(Data.AutoUpdater, "Interop.WIA.dll", "true");
                     DownloadNewFile(Data.AutoUpdater, "Microsoft.WindowsAPICodePack.Shell.dll", "true");
@@ -1955,12 +1953,10 @@ namespace OcrCardAll.User
                     DownloadNewFile(Data.AutoUpdater, "NPOI.OpenXml4Net.dll", "true");
                     DownloadNewFile(Data.AutoUpdater, "NPOI.OpenXmlFormats.dll", "true");
                     DownloadNewFile(Data.AutoUpdater, "System.Data.SQLite.dll", "true");
-                    DownloadNewFile(Data.AutoUpdater, "System.Data.SQLite.EF6.dll", "true");
-                    DownloadNewFile(Data.AutoUpdater, "System.Data.SQLite.Linq.dll", "true");
-                    DownloadNewFile(Data.AutoUpdater, "Magick.NET-Q16-AnyCPU.dll", "true");
+                    DownloadNewFile(Data.AutoUpdater, "Magick.NET-Q8-AnyCPU.dll", "true");
 
                     // Magick.NET also has to meet a minimum file version, not just be present.
-                    CheckAndDownloadDll("Magick.NET-Q16-AnyCPU.dll", "7.24.1.0"); // 检查并下载 Magick.NET-Q16-AnyCPU.dll
+                    CheckAndDownloadDll("Magick.NET-Q8-AnyCPU.dll", "14.17.2"); // 检查并下载 Magick.NET-Q8-AnyCPU.dll
 
                     Http2Web.UpDirZip("QRCoder.dll");
                     Pic.DeleteFile(Data.ExePath + "\\JmSetup.msi");
