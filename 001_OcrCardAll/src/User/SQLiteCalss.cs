@@ -260,9 +260,9 @@ namespace OcrCardAll.User
                 using (var conn = Open())
                 using (var tran = conn.BeginTransaction())
                 {
-                    string where = all ? "1=1" : "OcrStatus <> " + status;
-                    CopyToImageBak(conn, where);
-                    Exec(conn, "DELETE FROM " + ImageTab + " WHERE " + where);
+                    string where = all ? "1=1" : "OcrStatus <> @status";
+                    CopyToImageBak(conn, where, "@status", status);
+                    Exec(conn, "DELETE FROM " + ImageTab + " WHERE " + where, "@status", status);
                     tran.Commit();
                 }
             }
