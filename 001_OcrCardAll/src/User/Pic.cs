@@ -429,6 +429,8 @@ namespace OcrCardAll.User
                         list.Add(path);
                         return list;
                     }
+                    // 透明处铺白，否则存成 JPG 后是黑底
+                    if (image.HasAlpha) { image.BackgroundColor = MagickColors.White; image.Alpha(AlphaOption.Remove); }
                     int count = (h + Data.cutAuto - 1) / Data.cutAuto;
                     int pieceH = (h + count - 1) / count;
                     string name = Path.GetFileNameWithoutExtension(path);
