@@ -910,7 +910,7 @@ namespace OcrCardAll.User
                 Format = Str(r["Format"]),
                 JpgUrl = Str(r["JpgUrl"]),
                 // 错误说明多数以 beizhu 保存（errorInfo 传空），界面显示的 ErrorInfo 取保存的那一份
-                ErrorInfo = Str(r["Beizhu"]) != "" ? Str(r["Beizhu"]) : Str(r["ErrorInfo"]),
+                ErrorInfo = !string.IsNullOrEmpty(Str(r["Beizhu"])) ? Str(r["Beizhu"]) : Str(r["ErrorInfo"]),
                 Progress = r["Progress"] == DBNull.Value ? 0 : Convert.ToInt32(r["Progress"]),
                 IsImported = r["IsImported"] != DBNull.Value && Convert.ToInt32(r["IsImported"]) != 0,
                 OriginalName = Str(r["OriginalName"]),
