@@ -19,17 +19,10 @@ namespace OcrCardAll.Tests
     {
         public RecognitionTests() { TestEnv.Ensure(); }
 
-        /// <summary>
-        /// The login of GetHttplogin: the same request and the same cookie and mkey it keeps. GetHttplogin itself can't run
-        /// under Mono (its machine id, GetRegNumStr, fails and logs, and logging reaches a WPF MessageBox).
-        /// </summary>
+        /// <summary>Logs in as the login dialog does.</summary>
         internal static void LogIn(string user = "vip")
         {
-            string json = GetCookie.HttpReturn(Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=&userid=" + user
-                + "&pwd=secret&getmid=1&servername=" + Data.servername);
-            Assert.True(Data.DataStingToint(Http2Web.JsonToStr(json, "mid")) > 48, json);
-            Data.UpJmconfig("cookie", "DedeUserID=" + Http2Web.JsonToStr(json, "mid") + ";DedeUserID__ckMd5=" + Http2Web.JsonToStr(json, "mmd5"));
-            Cache.UpdateContent("mkey", Http2Web.JsonToStr(json, "mkey"));
+            Assert.NotEqual("", Http2Web.GetHttplogin(Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=&userid=" + user + "&pwd=secret"));
         }
 
         /// <summary>A real JPEG of the given size in the test folder.</summary>

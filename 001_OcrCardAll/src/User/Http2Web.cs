@@ -96,7 +96,7 @@ namespace OcrCardAll.User
             }
             catch (WebException ex)
             {
-                MessageBox.Show("联网异常，请联系support.example解决，谢谢！");
+                System.Windows.Forms.MessageBox.Show("联网异常，请联系support.example解决，谢谢！");
             }
         }
 

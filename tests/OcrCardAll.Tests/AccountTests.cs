@@ -1,0 +1,94 @@
+using System.IO;
+using OcrCardAll.User;
+using OcrService;
+using Xunit;
+
+namespace OcrCardAll.Tests
+{
+    /// <summary>Password login, session restore and sync, and the rank/coin values the purchase gates read (J5, J9, J12, J29).</summary>
+    public class AccountTests
+    {
+        public AccountTests() { TestEnv.Ensure(); }
+
+        /// <summary>The login dialog's way: clear the stored cookie, then GetHttplogin with the index_do.php URL.</summary>
+        static string Login(string user, string pwd)
+        {
+            Data.UpJmconfig("cookie", "");
+            return Http2Web.GetHttplogin(Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=&userid=" + user + "&pwd=" + pwd);
+        }
+
+        [Fact]
+        public void PasswordLoginStoresSessionAndAvatar()
+        {
+            string cookie = Login("vip", "secret");
+
+            Assert.True(GetCookie.IsCookie(cookie));
+            Assert.Equal(cookie, Data.Readjson("cookie"));
+            Assert.Equal(cookie, Data.Cookie());
+            Assert.Equal(21, Data.Rank());
+            Assert.Equal(100, Data.Money());
+            Assert.True(Data.Mkey().Length >= 10);
+            Assert.True(File.Exists(Data.SetFaceName(Cache.GetCache("ieface"))));
+        }
+
+        [Fact]
+        public void WrongPasswordLeavesUserLoggedOut()
+        {
+            Assert.Equal("", Login("vip", "wrong"));
+            Assert.False(GetCookie.IsCookie(Data.Cookie()));
+        }
+
+        [Fact]
+        public void LoginGetsNothingWhenServiceDoesNotAnswer()
+        {
+            Data.UpJmconfig("cookie", "");
+            string dead = "http://127.0.0.1:" + OcrServer.FreeTcpPort() + "/user/index_do.php?fmdo=login&dopost=login&gourl=&userid=vip&pwd=secret";
+
+            Assert.Equal("", Http2Web.GetHttplogin(dead));
+            Assert.Equal("", Data.Readjson("cookie"));
+        }
+
+        [Fact]
+        public void SyncReadsServerRankAndCoins()
+        {
+            string cookie = Login("vip", "secret");
+            TestEnv.Server.AddCoins("vip", 3);
+            int coins = TestEnv.Server.GetCoins("vip");
+
+            string[] info = GetCookie.UserIfoArray(Data.Cookie());
+
+            Assert.Equal("21", info[3]);
+            Assert.Equal(coins, Data.Money());
+            Assert.Equal("vip", Data.Uname());
+            Assert.Equal(cookie, Data.Cookie());
+        }
+
+        [Fact]
+        public void StaleCookieCountsAsLoggedOut()
+        {
+            // well formed, but the service does not know it: {"login":"not"}
+            string[] info = GetCookie.UserIfoArray("DedeUserID=1001;DedeUserID__ckMd5=00000000000000000000000000000000");
+
+            Assert.NotNull(info);
+            Assert.True(Data.DataStingToint(info[3]) < 8); // the start-up check then clears the session
+        }
+
+        [Fact]
+        public void FreeUserIsHeldByRankAndCoinGates()
+        {
+            Login("free", "secret");
+
+            // rank 8 is one character, so Rank() reads it from jmconfig.data, where the login wrote it
+            // gates: < 18 no scanner, < 20 no folders and at most 2 files; coins < 2 stop one-click recognition
+            Assert.Equal(8, Data.Rank());
+            Assert.Equal(TestEnv.Server.GetCoins("free"), Data.Money());
+        }
+
+        [Fact]
+        public void NoCookieMeansNoUserInfo()
+        {
+            Assert.Null(GetCookie.UserIfoArray(""));
+            Assert.Null(GetCookie.UserIfoArray("DedeUserID=1001"));
+        }
+    }
+}
