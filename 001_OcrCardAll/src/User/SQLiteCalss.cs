@@ -68,7 +68,7 @@ namespace OcrCardAll.User
             DataFilePathName = Path.Combine(Data.MyDocPath(), Data.DataTabname + ".db");
         }
 
-        private static SQLiteConnection Open(string file = null)
+        internal static SQLiteConnection Open(string file = null)
         {
             if (file == null)
             {
@@ -107,7 +107,7 @@ namespace OcrCardAll.User
             using (var cmd = Cmd(conn, sql, nameValues)) return cmd.ExecuteScalar();
         }
 
-        private static List<string> GetColumns(SQLiteConnection conn, string table)
+        internal static List<string> GetColumns(SQLiteConnection conn, string table)
         {
             var cols = new List<string>();
             using (var cmd = new SQLiteCommand("PRAGMA table_info(" + Q(table) + ")", conn))

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 
 namespace OcrCardAll.User
 {
@@ -13,18 +12,12 @@ namespace OcrCardAll.User
         {
             try
             {
-                using (var conn = new SQLiteConnection("Data Source=" + SQLiteCalss.DataFilePathName))
-                using (var cmd = new SQLiteCommand("PRAGMA table_info([" + Data.TabName() + "])", conn))
+                using (var conn = SQLiteCalss.Open())
                 {
-                    conn.Open();
-                    using (var reader = cmd.ExecuteReader())
+                    foreach (string name in SQLiteCalss.GetColumns(conn, Data.TabName()))
                     {
-                        while (reader.Read())
-                        {
-                            string name = reader["name"].ToString();
-                            if (name == "ID") continue;
-                            FilterOptions.Add(new FilterOption { Name = name, IsSelected = (Data.columnNameTrue ?? "").Contains("[" + name + "]") });
-                        }
+                        if (name == "ID") continue;
+                        FilterOptions.Add(new FilterOption { Name = name, IsSelected = (Data.columnNameTrue ?? "").Contains("[" + name + "]") });
                     }
                 }
             }
