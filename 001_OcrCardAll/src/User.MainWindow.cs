@@ -302,6 +302,7 @@ namespace OcrCardAll
                             {
                                 //获取头像并设置
                                 FaceSource();
+                                face.Visibility = Visibility.Visible;
                                 LogReg.Text = "";
                                 LogReg.Visibility = Visibility.Hidden;
                                 buyclick.Visibility = Visibility.Visible;
@@ -312,6 +313,7 @@ namespace OcrCardAll
                         {
                             //获取头像并设置
                             FaceSource();
+                            face.Visibility = Visibility.Visible;
                             LogReg.Text = "";
                             LogReg.Visibility = Visibility.Hidden;
                         }

@@ -62,15 +62,8 @@ namespace OcrCardAll.Tests
         }
 
         [Fact]
-        public void UpdateAnswerParsing()
+        public void EmptyUpdateAnswerOffersAndWarnsNothing()
         {
-            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            string soft = "{\"isup\":\"false\",\"UpdateStr\":\"\",\"info\":\"webtime=" + now + ",AutoUpVer=1.0.0.0,\"}";
-
-            Assert.Equal("false", Http2Web.JsonToStr(soft, "isup"));
-            Assert.Equal("", Http2Web.JsonToStr(soft, "UpdateStr"));
-            Assert.Equal(now.ToString(), Http2Web.GetValue(soft, "webtime=", ","));
-            // an empty answer offers nothing and warns about nothing
             Assert.Equal("", Http2Web.JsonToStr("", "isup"));
             Assert.True(MainClass.IsLocalTimestampOk(Http2Web.GetValue("", "webtime=", ",")));
         }

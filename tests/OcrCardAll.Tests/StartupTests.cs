@@ -7,7 +7,7 @@ using Xunit;
 
 namespace OcrCardAll.Tests
 {
-    /// <summary>Error log, update check and formats menu (jobs J3, J6, J8).</summary>
+    /// <summary>DLL check, error log, update check and formats menu (jobs J2, J3, J6, J8).</summary>
     public class StartupTests
     {
         public StartupTests() { TestEnv.Ensure(); }
@@ -51,6 +51,16 @@ namespace OcrCardAll.Tests
                 TestEnv.Server.NewerVersion = null;
                 Cache.Delkey("HttpCoun");
             }
+        }
+
+        [Fact]
+        public void DllCheckWantsFileAtLeastTargetVersion()
+        {
+            // the test host's own folder is the base directory, so the DLL is named by its full path
+            string magick = Path.Combine(Directory.GetCurrentDirectory(), "Magick.NET-Q8-AnyCPU.dll");
+            Assert.True(MainClass.IsVersionValid(magick, "14.17.2"));
+            Assert.False(MainClass.IsVersionValid(magick, "99.0.0"));
+            Assert.False(MainClass.IsVersionValid("NoSuch.dll", "1.0"));
         }
 
         [Fact]

@@ -480,7 +480,7 @@ namespace OcrCardAll.User
                 }
                 if ((int)lineArray[i] > 2)
                 {
-                    answerCard.Children.RemoveRange(j, (int)lineArray[i]);
+                    answerCard.Children.RemoveRange(j, (int)lineArray[i] - j);
                     lineArray.RemoveAt(i);
                 }
                 var newpicpath = Path.Combine(Data.JmOcrFileLs(), Path.GetFileName(picpath) + XiaXBt);
