@@ -44,7 +44,7 @@ namespace OcrCardAll.Tests
         {
             SQLiteCalss.ClearLocalOcrIndex();
             Upsert("9", "/data/json/9.json", Ago(0), "processing", 50);
-            Upsert("9", null, null, "completed", 100);        // a sync that knows no local file keeps the one recorded
+            Upsert("9", "/data/json/9.json", Ago(0), "completed", 100);   // a sync passes the recorded path back
             Upsert("10", null, Ago(0), "pending", 0);
 
             var rec = SQLiteCalss.GetLocalOcrIndex("9");

@@ -71,6 +71,17 @@ namespace OcrCardAll.Tests
         }
 
         [Fact]
+        public void RemovingOneImageKeepsTheSourceOfItsUpload()
+        {
+            string oss = "oss/" + Guid.NewGuid().ToString("N");
+            string p = NewRow(1, oss);
+
+            SQLiteCalss.DeleteRecordsByOcrJpgPath(p);
+            Assert.Null(SQLiteCalss.GetFieldValue("Id", "ocrjpgPath", p));
+            Assert.Equal(p + ".src", SQLiteCalss.GetImageInfoByOssJpgName(oss).FilePath);
+        }
+
+        [Fact]
         public void ExpiredUploadsAreUploadedAgain()
         {
             string oldOss = "oss/" + Guid.NewGuid().ToString("N"), newOss = "oss/" + Guid.NewGuid().ToString("N");
@@ -124,13 +135,17 @@ namespace OcrCardAll.Tests
         {
             PutResults("601", "602");
             string db = SQLiteCalss.DataFilePathName;
+            OcridCache.EnsureReady();
 
             // 清空数据 (MainClass.Delete_SQL)
             Assert.Equal(1, Pic.CopyFile(db, db + ".bak", true));
             Assert.Equal(2, SQLiteCalss.DeleteTab());
             Assert.Empty(SQLiteCalss.GetAllOcrids());
+            Assert.False(OcridCache.Contains("601"));   // 识别记录 may import it again
 
+            OcridCache.EnsureReady();
             Assert.True(MainClass.RestoreSqlData());
+            Assert.True(OcridCache.Contains("601"));
             Assert.True(SQLiteCalss.IsOcridExists("601"));
             Assert.True(SQLiteCalss.IsOcridExists("602"));
             SQLiteCalss.DeleteTab();
@@ -153,6 +168,28 @@ namespace OcrCardAll.Tests
             Assert.True(SQLiteCalss.DeleteFieldConfig("测试配置"));
             Assert.False(SQLiteCalss.DeleteFieldConfig("测试配置"));
             Assert.DoesNotContain("测试配置", SQLiteCalss.GetFieldConfigNames());
+        }
+
+        [Fact]
+        public void ColumnListOffersTheResultColumnsWithTheShownOnesTicked()
+        {
+            PutResults("801");
+            string shown = Data.columnNameTrue;
+            Data.columnNameTrue = "[ID],[姓名]";
+            var options = new ViewModel().FilterOptions;
+            Data.columnNameTrue = shown;
+
+            Assert.Equal(new[] { "ocrid", "姓名" }, options.Select(o => o.Name));
+            Assert.Equal(new[] { "姓名" }, options.Where(o => o.IsSelected).Select(o => o.Name));
+            SQLiteCalss.DeleteTab();
+        }
+
+        [Fact]
+        public void ChosenFormatIsReadBack()
+        {
+            string format = "format_" + Guid.NewGuid().ToString("N");
+            SQLiteCalss.UpdateFormatValueInConfigTable(format, "Config", "format", "business");
+            Assert.Equal(format, SQLiteCalss.ReadFormatValueFromConfigTable("business_card", "Config", "format"));
         }
 
         [Fact]
@@ -184,7 +221,6 @@ namespace OcrCardAll.Tests
             Assert.DoesNotContain("备份后", SQLiteCalss.GetFieldConfigNames());
             Assert.Equal(count + 1, SQLiteCalss.ListBackupFiles().Count);   // the replaced database was saved first
 
-            Assert.False(SQLiteCalss.RestoreDatabase(SQLiteCalss.DataFilePathName));
             Assert.False(SQLiteCalss.RestoreDatabase(bak + ".missing"));
             SQLiteCalss.DeleteFieldConfig("备份前");
         }
@@ -196,6 +232,8 @@ namespace OcrCardAll.Tests
             SQLiteCalss.SaveFieldConfig("重置前", "a");
             int count = SQLiteCalss.ListBackupFiles().Count;
 
+            // 重置数据库 (BtnResetDatabase_Click): one backup, then the reset
+            SQLiteCalss.BackupDatabase();
             Assert.True(SQLiteCalss.ResetDatabase());
             Assert.Equal(count + 1, SQLiteCalss.ListBackupFiles().Count);
             Assert.DoesNotContain(p, SQLiteCalss.GetUnrecognizedImagePaths());

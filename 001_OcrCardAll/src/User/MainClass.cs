@@ -2859,7 +2859,7 @@ namespace OcrCardAll.User
                 try
                 {
                     using (FileStream srcStream = new FileStream(dest, FileMode.Open, FileAccess.Read))
-                    using (FileStream destStream = new FileStream(src, FileMode.Create, FileAccess.Write)) { srcStream.CopyTo(destStream); return true; }
+                    using (FileStream destStream = new FileStream(src, FileMode.Create, FileAccess.Write)) { srcStream.CopyTo(destStream); OcridCache.Reset(); return true; }
                 }
                 catch (IOException ex) { ExMsnStr(ex.ToString()); WriteLog(GetErrLog(src, ex)); Thread.Sleep(1000); }
                 catch (Exception ex) { ExMsnStr(ex.ToString()); WriteLog(GetErrLog(src, ex)); }

@@ -70,24 +70,18 @@ namespace OcrCardAll.User
 
         internal static SQLiteConnection Open(string file = null)
         {
-            if (file == null)
-            {
-                if (string.IsNullOrEmpty(DataFilePathName)) SetDataFileName();
-                file = DataFilePathName;
-            }
-            var builder = new SQLiteConnectionStringBuilder { DataSource = file, DefaultTimeout = 30 };
-            var conn = new SQLiteConnection(builder.ConnectionString);
+            var conn = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = file ?? DataFilePathName }.ConnectionString);
             conn.Open();
             return conn;
         }
 
         /// <summary>标识符加双引号</summary>
-        private static string Q(string name)
+        private static string QuoteIdentifier(string name)
         {
             return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
 
-        private static SQLiteCommand Cmd(SQLiteConnection conn, string sql, params object[] nameValues)
+        private static SQLiteCommand CreateCommand(SQLiteConnection conn, string sql, params object[] nameValues)
         {
             var cmd = new SQLiteCommand(sql, conn);
             for (int i = 0; i + 1 < nameValues.Length; i += 2)
@@ -97,20 +91,20 @@ namespace OcrCardAll.User
             return cmd;
         }
 
-        private static int Exec(SQLiteConnection conn, string sql, params object[] nameValues)
+        private static int ExecuteNonQuery(SQLiteConnection conn, string sql, params object[] nameValues)
         {
-            using (var cmd = Cmd(conn, sql, nameValues)) return cmd.ExecuteNonQuery();
+            using (var cmd = CreateCommand(conn, sql, nameValues)) return cmd.ExecuteNonQuery();
         }
 
-        private static object Scalar(SQLiteConnection conn, string sql, params object[] nameValues)
+        private static object ExecuteScalar(SQLiteConnection conn, string sql, params object[] nameValues)
         {
-            using (var cmd = Cmd(conn, sql, nameValues)) return cmd.ExecuteScalar();
+            using (var cmd = CreateCommand(conn, sql, nameValues)) return cmd.ExecuteScalar();
         }
 
         internal static List<string> GetColumns(SQLiteConnection conn, string table)
         {
             var cols = new List<string>();
-            using (var cmd = new SQLiteCommand("PRAGMA table_info(" + Q(table) + ")", conn))
+            using (var cmd = new SQLiteCommand("PRAGMA table_info(" + QuoteIdentifier(table) + ")", conn))
             using (var reader = cmd.ExecuteReader())
             {
                 while (reader.Read()) cols.Add(reader["name"].ToString());
@@ -118,12 +112,12 @@ namespace OcrCardAll.User
             return cols;
         }
 
-        private static string Now()
+        private static string GetNowTime()
         {
             return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        private static string Str(object v)
+        private static string DbValueToString(object v)
         {
             return v == null || v == DBNull.Value ? null : v.ToString();
         }
@@ -134,7 +128,7 @@ namespace OcrCardAll.User
         {
             using (var conn = Open())
             {
-                Exec(conn, "CREATE TABLE IF NOT EXISTS " + ImageTab + " (Id INTEGER PRIMARY KEY AUTOINCREMENT, SortId INTEGER, " +
+                ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + ImageTab + " (Id INTEGER PRIMARY KEY AUTOINCREMENT, SortId INTEGER, " +
                     "ocrjpgPath TEXT UNIQUE, FilePath TEXT, Extension TEXT, FileName TEXT, ModifiedTime TEXT, " +
                     "OssUploaded TEXT DEFAULT '0', OssJpgName TEXT DEFAULT '', Format TEXT DEFAULT '', OcrStatus INTEGER DEFAULT 0, CreatedTime TEXT)");
             }
@@ -144,10 +138,9 @@ namespace OcrCardAll.User
         {
             using (var conn = Open())
             {
-                Exec(conn, "CREATE TABLE IF NOT EXISTS " + ImageBakTab + " (BakId INTEGER PRIMARY KEY AUTOINCREMENT, Id INTEGER, SortId INTEGER, " +
+                ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + ImageBakTab + " (BakId INTEGER PRIMARY KEY AUTOINCREMENT, Id INTEGER, SortId INTEGER, " +
                     "ocrjpgPath TEXT, FilePath TEXT, Extension TEXT, FileName TEXT, ModifiedTime TEXT, " +
-                    "OssUploaded TEXT, OssJpgName TEXT, Format TEXT, OcrStatus INTEGER, CreatedTime TEXT, BackupTime TEXT)");
-                Exec(conn, "CREATE INDEX IF NOT EXISTS IX_ImageInfoBak_Oss ON " + ImageBakTab + " (OssJpgName)");
+                    "OssUploaded TEXT, OssJpgName TEXT, Format TEXT, OcrStatus INTEGER, CreatedTime TEXT)");
             }
         }
 
@@ -155,7 +148,7 @@ namespace OcrCardAll.User
         {
             using (var conn = Open())
             {
-                Exec(conn, "CREATE TABLE IF NOT EXISTS " + IndexTab + " (Ocrid TEXT PRIMARY KEY, LocalPath TEXT, FileName TEXT, FolderName TEXT, " +
+                ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + IndexTab + " (Ocrid TEXT PRIMARY KEY, LocalPath TEXT, FileName TEXT, FolderName TEXT, " +
                     "ServerTime TEXT, OssJpgName TEXT, FileSize INTEGER DEFAULT 0, Status TEXT, BatchId TEXT, Format TEXT, JpgUrl TEXT, " +
                     "ErrorInfo TEXT, Progress INTEGER DEFAULT 0, IsImported INTEGER DEFAULT 0, Beizhu TEXT, OriginalName TEXT, " +
                     "CreatedAt TEXT, ImportedTime TEXT)");
@@ -164,13 +157,13 @@ namespace OcrCardAll.User
 
         private static void CreateCardTable(SQLiteConnection conn)
         {
-            Exec(conn, "CREATE TABLE IF NOT EXISTS " + Q(CardTab) + " (ID INTEGER PRIMARY KEY AUTOINCREMENT)");
+            ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + QuoteIdentifier(CardTab) + " (ID INTEGER PRIMARY KEY AUTOINCREMENT)");
         }
 
         private static void CreateFieldConfigTable(SQLiteConnection conn)
         {
-            Exec(conn, "CREATE TABLE IF NOT EXISTS " + FieldTab + " (Name TEXT PRIMARY KEY, Value TEXT, IsCurrent INTEGER DEFAULT 0, " +
-                "IsBuiltIn INTEGER DEFAULT 0, UpdateTime TEXT)");
+            ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + FieldTab + " (Name TEXT PRIMARY KEY, Value TEXT, IsCurrent INTEGER DEFAULT 0, " +
+                "IsBuiltIn INTEGER DEFAULT 0)");
         }
         #endregion
 
@@ -180,8 +173,8 @@ namespace OcrCardAll.User
         /// </summary>
         private static void CopyToImageBak(SQLiteConnection conn, string where, params object[] nameValues)
         {
-            Exec(conn, "INSERT INTO " + ImageBakTab + " (" + ImageCols + ",BackupTime) SELECT " + ImageCols + ",@bakTime FROM " + ImageTab +
-                " WHERE IFNULL(OssJpgName,'') <> '' AND (" + where + ")", nameValues.Concat(new object[] { "@bakTime", Now() }).ToArray());
+            ExecuteNonQuery(conn, "INSERT INTO " + ImageBakTab + " (" + ImageCols + ") SELECT " + ImageCols + " FROM " + ImageTab +
+                " WHERE IFNULL(OssJpgName,'') <> '' AND (" + where + ")", nameValues);
         }
 
         /// <summary>
@@ -193,11 +186,11 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    Exec(conn, "INSERT OR IGNORE INTO " + ImageTab + " (SortId, ocrjpgPath, FilePath, Extension, FileName, ModifiedTime, OssUploaded, OssJpgName, Format, OcrStatus, CreatedTime) " +
+                    ExecuteNonQuery(conn, "INSERT OR IGNORE INTO " + ImageTab + " (SortId, ocrjpgPath, FilePath, Extension, FileName, ModifiedTime, OssUploaded, OssJpgName, Format, OcrStatus, CreatedTime) " +
                         "VALUES (@sortId, @ocrjpgPath, @filePath, @ext, @fileName, @mtime, '0', '', @format, 0, @ctime)",
                         "@sortId", id, "@ocrjpgPath", ocrjpgPath, "@filePath", filePath, "@ext", extension, "@fileName", fileName,
-                        "@mtime", lastWriteTime, "@format", OcrCardAll.Properties.Settings.Default.format, "@ctime", Now());
-                    object v = Scalar(conn, "SELECT OcrStatus FROM " + ImageTab + " WHERE ocrjpgPath=@p", "@p", ocrjpgPath);
+                        "@mtime", lastWriteTime, "@format", OcrCardAll.Properties.Settings.Default.format, "@ctime", GetNowTime());
+                    object v = ExecuteScalar(conn, "SELECT OcrStatus FROM " + ImageTab + " WHERE ocrjpgPath=@p", "@p", ocrjpgPath);
                     return v == null || v == DBNull.Value ? 0 : Convert.ToInt32(v);
                 }
             }
@@ -214,7 +207,7 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    object v = Scalar(conn, "SELECT OcrStatus FROM " + ImageTab + " WHERE ocrjpgPath=@p", "@p", ocrjpgPath);
+                    object v = ExecuteScalar(conn, "SELECT OcrStatus FROM " + ImageTab + " WHERE ocrjpgPath=@p", "@p", ocrjpgPath);
                     return v == null || v == DBNull.Value ? 0 : Convert.ToInt32(v);
                 }
             }
@@ -232,12 +225,12 @@ namespace OcrCardAll.User
             try
             {
                 using (var conn = Open())
-                using (var cmd = Cmd(conn, "SELECT ocrjpgPath FROM " + ImageTab + " WHERE OcrStatus=0 ORDER BY SortId, Id"))
+                using (var cmd = CreateCommand(conn, "SELECT ocrjpgPath FROM " + ImageTab + " WHERE OcrStatus=0 ORDER BY SortId, Id"))
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
                     {
-                        string p = Str(reader[0]);
+                        string p = DbValueToString(reader[0]);
                         if (!string.IsNullOrEmpty(p)) list.Add(p);
                     }
                 }
@@ -262,7 +255,7 @@ namespace OcrCardAll.User
                 {
                     string where = all ? "1=1" : "OcrStatus <> @status";
                     CopyToImageBak(conn, where, "@status", status);
-                    Exec(conn, "DELETE FROM " + ImageTab + " WHERE " + where, "@status", status);
+                    ExecuteNonQuery(conn, "DELETE FROM " + ImageTab + " WHERE " + where, "@status", status);
                     tran.Commit();
                 }
             }
@@ -280,7 +273,7 @@ namespace OcrCardAll.User
                 using (var tran = conn.BeginTransaction())
                 {
                     CopyToImageBak(conn, "ocrjpgPath=@p", "@p", ocrjpgPath);
-                    Exec(conn, "DELETE FROM " + ImageTab + " WHERE ocrjpgPath=@p", "@p", ocrjpgPath);
+                    ExecuteNonQuery(conn, "DELETE FROM " + ImageTab + " WHERE ocrjpgPath=@p", "@p", ocrjpgPath);
                     tran.Commit();
                 }
             }
@@ -303,7 +296,7 @@ namespace OcrCardAll.User
                 {
                     string where = "OssUploaded='1' AND IFNULL(CreatedTime,'') < @cutoff";
                     CopyToImageBak(conn, where, "@cutoff", cutoff);
-                    Exec(conn, "UPDATE " + ImageTab + " SET OssUploaded='0', OssJpgName='' WHERE " + where, "@cutoff", cutoff);
+                    ExecuteNonQuery(conn, "UPDATE " + ImageTab + " SET OssUploaded='0', OssJpgName='' WHERE " + where, "@cutoff", cutoff);
                     tran.Commit();
                 }
             }
@@ -322,7 +315,7 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    return Scalar(conn, "SELECT " + Q(column) + " FROM " + ImageTab + " WHERE " + Q(whereColumn) + "=@v LIMIT 1", "@v", whereValue);
+                    return ExecuteScalar(conn, "SELECT " + QuoteIdentifier(column) + " FROM " + ImageTab + " WHERE " + QuoteIdentifier(whereColumn) + "=@v LIMIT 1", "@v", whereValue);
                 }
             }
             catch (Exception ex)
@@ -342,7 +335,7 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    return Exec(conn, "UPDATE " + ImageTab + " SET " + Q(column) + "=@value WHERE " + Q(whereColumn) + "=@v",
+                    return ExecuteNonQuery(conn, "UPDATE " + ImageTab + " SET " + QuoteIdentifier(column) + "=@value WHERE " + QuoteIdentifier(whereColumn) + "=@v",
                         "@value", value, "@v", whereValue) > 0;
                 }
             }
@@ -358,16 +351,15 @@ namespace OcrCardAll.User
         /// </summary>
         public static ImageInfoRecord GetImageInfoByOssJpgName(string ossJpgName)
         {
-            if (string.IsNullOrEmpty(ossJpgName)) return null;
             try
             {
                 using (var conn = Open())
                 {
-                    object v = Scalar(conn, "SELECT FilePath FROM " + ImageTab + " WHERE OssJpgName=@n ORDER BY Id DESC LIMIT 1", "@n", ossJpgName);
+                    object v = ExecuteScalar(conn, "SELECT FilePath FROM " + ImageTab + " WHERE OssJpgName=@n ORDER BY Id DESC LIMIT 1", "@n", ossJpgName);
                     if (v == null)
-                        v = Scalar(conn, "SELECT FilePath FROM " + ImageBakTab + " WHERE OssJpgName=@n ORDER BY BakId DESC LIMIT 1", "@n", ossJpgName);
+                        v = ExecuteScalar(conn, "SELECT FilePath FROM " + ImageBakTab + " WHERE OssJpgName=@n ORDER BY BakId DESC LIMIT 1", "@n", ossJpgName);
                     if (v == null) return null;
-                    return new ImageInfoRecord { FilePath = Str(v) };
+                    return new ImageInfoRecord { FilePath = DbValueToString(v) };
                 }
             }
             catch (Exception ex)
@@ -380,7 +372,7 @@ namespace OcrCardAll.User
 
         #region 识别结果表
         /// <summary>
-        /// 写入识别结果：json 为 {"xlsjson":[{...},...]}（或数组），每项一行，项的键即列名（缺列自动加列）；
+        /// 写入识别结果：json 为 {"xlsjson":[{...},...]}，每项一行，项的键即列名（缺列自动加列）；
         /// picPath 非空时写入源文件列。写入后刷新结果列表。
         /// </summary>
         public static bool InsertPerson(string json, ListView cardList, TextBlock datatj, string picPath)
@@ -388,8 +380,7 @@ namespace OcrCardAll.User
             if (string.IsNullOrWhiteSpace(json)) return false;
             try
             {
-                JToken token = JToken.Parse(json);
-                JArray items = token as JArray ?? token["xlsjson"] as JArray;
+                JArray items = JObject.Parse(json)["xlsjson"] as JArray;
                 if (items == null || items.Count == 0) return false;
 
                 int inserted = 0;
@@ -420,20 +411,18 @@ namespace OcrCardAll.User
                         {
                             if (cols.Add(kv.Key))
                             {
-                                Exec(conn, "ALTER TABLE " + Q(CardTab) + " ADD COLUMN " + Q(kv.Key) + " TEXT");
+                                ExecuteNonQuery(conn, "ALTER TABLE " + QuoteIdentifier(CardTab) + " ADD COLUMN " + QuoteIdentifier(kv.Key) + " TEXT");
                             }
                         }
-                        // 同名键只取最后一个
-                        var distinct = row.GroupBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.Last()).ToList();
                         var args = new List<object>();
-                        for (int i = 0; i < distinct.Count; i++)
+                        for (int i = 0; i < row.Count; i++)
                         {
                             args.Add("@p" + i);
-                            args.Add(distinct[i].Value);
+                            args.Add(row[i].Value);
                         }
-                        string sql = "INSERT INTO " + Q(CardTab) + " (" + string.Join(",", distinct.Select(kv => Q(kv.Key))) + ") VALUES (" +
-                            string.Join(",", distinct.Select((kv, i) => "@p" + i)) + ")";
-                        inserted += Exec(conn, sql, args.ToArray());
+                        string sql = "INSERT INTO " + QuoteIdentifier(CardTab) + " (" + string.Join(",", row.Select(kv => QuoteIdentifier(kv.Key))) + ") VALUES (" +
+                            string.Join(",", row.Select((kv, i) => "@p" + i)) + ")";
+                        inserted += ExecuteNonQuery(conn, sql, args.ToArray());
                     }
                     tran.Commit();
                 }
@@ -459,17 +448,12 @@ namespace OcrCardAll.User
             int total = 0;
             try
             {
-                if (pageSize < 1) pageSize = 20;
-                if (pageIndex < 1) pageIndex = 1;
                 var table = new DataTable();
                 var showCols = new List<string>();
                 using (var conn = Open())
                 {
-                    CreateCardTable(conn);
                     var cols = GetColumns(conn, CardTab);
-                    total = Convert.ToInt32(Scalar(conn, "SELECT COUNT(*) FROM " + Q(CardTab)));
-                    int pages = total == 0 ? 1 : (total + pageSize - 1) / pageSize;
-                    if (pageIndex > pages) pageIndex = pages;
+                    total = Convert.ToInt32(ExecuteScalar(conn, "SELECT COUNT(*) FROM " + QuoteIdentifier(CardTab)));
 
                     // "[ID],[姓名],[性别]" -> 列名
                     foreach (Match m in Regex.Matches(Data.columnNameTrue ?? "", @"\[([^\]]*)\]"))
@@ -484,7 +468,7 @@ namespace OcrCardAll.User
                     var selectCols = new List<string>(showCols);
                     if (!selectCols.Any(c => c.Equals("ID", StringComparison.OrdinalIgnoreCase))) selectCols.Insert(0, "ID");
 
-                    using (var cmd = Cmd(conn, "SELECT " + string.Join(",", selectCols.Select(Q)) + " FROM " + Q(CardTab) +
+                    using (var cmd = CreateCommand(conn, "SELECT " + string.Join(",", selectCols.Select(QuoteIdentifier)) + " FROM " + QuoteIdentifier(CardTab) +
                         " ORDER BY ID DESC LIMIT @size OFFSET @offset", "@size", pageSize, "@offset", (pageIndex - 1) * pageSize))
                     using (var adapter = new SQLiteDataAdapter(cmd))
                     {
@@ -506,6 +490,7 @@ namespace OcrCardAll.User
                         }
                         cardList.View = gridView;
                         cardList.ItemsSource = table.DefaultView;
+                        if (table.Rows.Count > 0) cardList.SelectedIndex = 0;
                         if (datatj != null) datatj.Text = "共" + count + "条数据";
                     }));
                 }
@@ -534,8 +519,7 @@ namespace OcrCardAll.User
                 var fields = new List<KeyValuePair<string, string>>();
                 using (var conn = Open())
                 {
-                    CreateCardTable(conn);
-                    using (var cmd = Cmd(conn, "SELECT * FROM " + Q(CardTab) + " WHERE ID=@id", "@id", id))
+                    using (var cmd = CreateCommand(conn, "SELECT * FROM " + QuoteIdentifier(CardTab) + " WHERE ID=@id", "@id", id))
                     using (var reader = cmd.ExecuteReader())
                     {
                         if (reader.Read())
@@ -543,7 +527,7 @@ namespace OcrCardAll.User
                             for (int i = 0; i < reader.FieldCount; i++)
                             {
                                 string name = reader.GetName(i);
-                                string value = Str(reader.GetValue(i)) ?? "";
+                                string value = DbValueToString(reader.GetValue(i)) ?? "";
                                 if (name == Data.cardid_toux_key) { photo = value; continue; }
                                 if (name.Equals("ID", StringComparison.OrdinalIgnoreCase)) continue;
                                 fields.Add(new KeyValuePair<string, string>(name, value));
@@ -576,7 +560,7 @@ namespace OcrCardAll.User
         }
 
         /// <summary>
-        /// 取全部识别结果（按 ID 顺序，每行含全部列，空值为 ""），供导出 Excel；where 为附加条件，可为空
+        /// 取全部识别结果（按 ID 顺序，每行含全部列，空值为 ""），供导出 Excel
         /// </summary>
         public static JArray QueryData(string where, ProgressBar pb, ListView cardList)
         {
@@ -585,9 +569,7 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    CreateCardTable(conn);
-                    string sql = "SELECT * FROM " + Q(CardTab) + (string.IsNullOrWhiteSpace(where) ? "" : " WHERE " + where) + " ORDER BY ID";
-                    using (var cmd = Cmd(conn, sql))
+                    using (var cmd = CreateCommand(conn, "SELECT * FROM " + QuoteIdentifier(CardTab) + " ORDER BY ID"))
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
@@ -595,11 +577,7 @@ namespace OcrCardAll.User
                             var obj = new JObject();
                             for (int i = 0; i < reader.FieldCount; i++)
                             {
-                                string name = reader.GetName(i);
-                                if (name.Equals("ID", StringComparison.OrdinalIgnoreCase))
-                                    obj[name] = Convert.ToInt64(reader.GetValue(i));
-                                else
-                                    obj[name] = Str(reader.GetValue(i)) ?? "";
+                                obj[reader.GetName(i)] = DbValueToString(reader.GetValue(i)) ?? "";
                             }
                             result.Add(obj);
                         }
@@ -622,10 +600,11 @@ namespace OcrCardAll.User
                 using (var tran = conn.BeginTransaction())
                 {
                     CreateCardTable(conn);
-                    int rows = Convert.ToInt32(Scalar(conn, "SELECT COUNT(*) FROM " + Q(CardTab)));
-                    Exec(conn, "DROP TABLE " + Q(CardTab));
+                    int rows = Convert.ToInt32(ExecuteScalar(conn, "SELECT COUNT(*) FROM " + QuoteIdentifier(CardTab)));
+                    ExecuteNonQuery(conn, "DROP TABLE " + QuoteIdentifier(CardTab));
                     CreateCardTable(conn);
                     tran.Commit();
+                    OcridCache.Reset();
                     return rows;
                 }
             }
@@ -642,9 +621,8 @@ namespace OcrCardAll.User
             var list = new List<string>();
             using (var conn = Open())
             {
-                CreateCardTable(conn);
                 if (!GetColumns(conn, CardTab).Contains("ocrid", StringComparer.OrdinalIgnoreCase)) return list;
-                using (var cmd = Cmd(conn, "SELECT DISTINCT ocrid FROM " + Q(CardTab) + " WHERE IFNULL(ocrid,'') <> ''"))
+                using (var cmd = CreateCommand(conn, "SELECT DISTINCT ocrid FROM " + QuoteIdentifier(CardTab) + " WHERE IFNULL(ocrid,'') <> ''"))
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read()) list.Add(reader[0].ToString());
@@ -658,9 +636,8 @@ namespace OcrCardAll.User
             if (string.IsNullOrEmpty(ocrid)) return false;
             using (var conn = Open())
             {
-                CreateCardTable(conn);
                 if (!GetColumns(conn, CardTab).Contains("ocrid", StringComparer.OrdinalIgnoreCase)) return false;
-                return Scalar(conn, "SELECT 1 FROM " + Q(CardTab) + " WHERE ocrid=@id LIMIT 1", "@id", ocrid) != null;
+                return ExecuteScalar(conn, "SELECT 1 FROM " + QuoteIdentifier(CardTab) + " WHERE ocrid=@id LIMIT 1", "@id", ocrid) != null;
             }
         }
         #endregion
@@ -676,10 +653,10 @@ namespace OcrCardAll.User
                 using (var conn = Open())
                 {
                     EnsureConfigCell(conn, table, column);
-                    string v = Str(Scalar(conn, "SELECT " + Q(column) + " FROM " + Q(table) + " ORDER BY Id LIMIT 1"));
+                    string v = DbValueToString(ExecuteScalar(conn, "SELECT " + QuoteIdentifier(column) + " FROM " + QuoteIdentifier(table) + " ORDER BY Id LIMIT 1"));
                     if (string.IsNullOrEmpty(v))
                     {
-                        Exec(conn, "UPDATE " + Q(table) + " SET " + Q(column) + "=@v", "@v", defaultValue);
+                        ExecuteNonQuery(conn, "UPDATE " + QuoteIdentifier(table) + " SET " + QuoteIdentifier(column) + "=@v", "@v", defaultValue);
                         v = defaultValue;
                     }
                     return v;
@@ -711,8 +688,7 @@ namespace OcrCardAll.User
                 using (var conn = Open())
                 {
                     EnsureConfigCell(conn, table, column);
-                    if (Exec(conn, "UPDATE " + Q(table) + " SET " + Q(column) + "=@v", "@v", value ?? defaultValue) == 0)
-                        Exec(conn, "INSERT INTO " + Q(table) + " (" + Q(column) + ") VALUES (@v)", "@v", value ?? defaultValue);
+                    ExecuteNonQuery(conn, "UPDATE " + QuoteIdentifier(table) + " SET " + QuoteIdentifier(column) + "=@v", "@v", value ?? defaultValue);
                 }
             }
             catch (Exception ex)
@@ -723,11 +699,11 @@ namespace OcrCardAll.User
 
         private static void EnsureConfigCell(SQLiteConnection conn, string table, string column)
         {
-            Exec(conn, "CREATE TABLE IF NOT EXISTS " + Q(table) + " (Id INTEGER PRIMARY KEY AUTOINCREMENT)");
+            ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + QuoteIdentifier(table) + " (Id INTEGER PRIMARY KEY AUTOINCREMENT)");
             if (!GetColumns(conn, table).Contains(column, StringComparer.OrdinalIgnoreCase))
-                Exec(conn, "ALTER TABLE " + Q(table) + " ADD COLUMN " + Q(column) + " TEXT");
-            if (Convert.ToInt32(Scalar(conn, "SELECT COUNT(*) FROM " + Q(table))) == 0)
-                Exec(conn, "INSERT INTO " + Q(table) + " DEFAULT VALUES");
+                ExecuteNonQuery(conn, "ALTER TABLE " + QuoteIdentifier(table) + " ADD COLUMN " + QuoteIdentifier(column) + " TEXT");
+            if (Convert.ToInt32(ExecuteScalar(conn, "SELECT COUNT(*) FROM " + QuoteIdentifier(table))) == 0)
+                ExecuteNonQuery(conn, "INSERT INTO " + QuoteIdentifier(table) + " DEFAULT VALUES");
         }
         #endregion
 
@@ -753,10 +729,10 @@ namespace OcrCardAll.User
                     CreateFieldConfigTable(conn);
                     foreach (var t in BuiltInTemplates)
                     {
-                        string sql = "INSERT INTO " + FieldTab + " (Name, Value, IsCurrent, IsBuiltIn, UpdateTime) VALUES (@n, @v, 0, 1, @t) " +
-                            (overwrite ? "ON CONFLICT(Name) DO UPDATE SET Value=excluded.Value, IsBuiltIn=1, UpdateTime=excluded.UpdateTime"
+                        string sql = "INSERT INTO " + FieldTab + " (Name, Value, IsCurrent, IsBuiltIn) VALUES (@n, @v, 0, 1) " +
+                            (overwrite ? "ON CONFLICT(Name) DO UPDATE SET Value=excluded.Value, IsBuiltIn=1"
                                        : "ON CONFLICT(Name) DO NOTHING");
-                        Exec(conn, sql, "@n", t[0], "@v", t[1], "@t", Now());
+                        ExecuteNonQuery(conn, sql, "@n", t[0], "@v", t[1]);
                     }
                     tran.Commit();
                 }
@@ -773,7 +749,7 @@ namespace OcrCardAll.User
             using (var conn = Open())
             {
                 CreateFieldConfigTable(conn);
-                using (var cmd = Cmd(conn, "SELECT Name FROM " + FieldTab + " ORDER BY IsBuiltIn DESC, rowid"))
+                using (var cmd = CreateCommand(conn, "SELECT Name FROM " + FieldTab + " ORDER BY IsBuiltIn DESC, rowid"))
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read()) list.Add(reader[0].ToString());
@@ -789,7 +765,7 @@ namespace OcrCardAll.User
                 using (var conn = Open())
                 {
                     CreateFieldConfigTable(conn);
-                    return Str(Scalar(conn, "SELECT Name FROM " + FieldTab + " WHERE IsCurrent=1 LIMIT 1")) ?? "";
+                    return DbValueToString(ExecuteScalar(conn, "SELECT Name FROM " + FieldTab + " WHERE IsCurrent=1 LIMIT 1")) ?? "";
                 }
             }
             catch (Exception ex)
@@ -804,8 +780,8 @@ namespace OcrCardAll.User
             using (var conn = Open())
             {
                 CreateFieldConfigTable(conn);
-                if (Scalar(conn, "SELECT 1 FROM " + FieldTab + " WHERE Name=@n", "@n", name) == null) return;
-                Exec(conn, "UPDATE " + FieldTab + " SET IsCurrent = CASE WHEN Name=@n THEN 1 ELSE 0 END", "@n", name);
+                if (ExecuteScalar(conn, "SELECT 1 FROM " + FieldTab + " WHERE Name=@n", "@n", name) == null) return;
+                ExecuteNonQuery(conn, "UPDATE " + FieldTab + " SET IsCurrent = CASE WHEN Name=@n THEN 1 ELSE 0 END", "@n", name);
             }
         }
 
@@ -814,7 +790,7 @@ namespace OcrCardAll.User
             using (var conn = Open())
             {
                 CreateFieldConfigTable(conn);
-                return Str(Scalar(conn, "SELECT Value FROM " + FieldTab + " WHERE Name=@n", "@n", name)) ?? "";
+                return DbValueToString(ExecuteScalar(conn, "SELECT Value FROM " + FieldTab + " WHERE Name=@n", "@n", name)) ?? "";
             }
         }
 
@@ -824,7 +800,7 @@ namespace OcrCardAll.User
             using (var conn = Open())
             {
                 CreateFieldConfigTable(conn);
-                return Str(Scalar(conn, "SELECT Value FROM " + FieldTab + " WHERE IsCurrent=1 LIMIT 1")) ?? "";
+                return DbValueToString(ExecuteScalar(conn, "SELECT Value FROM " + FieldTab + " WHERE IsCurrent=1 LIMIT 1")) ?? "";
             }
         }
 
@@ -835,9 +811,9 @@ namespace OcrCardAll.User
             using (var tran = conn.BeginTransaction())
             {
                 CreateFieldConfigTable(conn);
-                Exec(conn, "INSERT INTO " + FieldTab + " (Name, Value, IsCurrent, IsBuiltIn, UpdateTime) VALUES (@n, @v, 0, 0, @t) " +
-                    "ON CONFLICT(Name) DO UPDATE SET Value=excluded.Value, UpdateTime=excluded.UpdateTime", "@n", name, "@v", value ?? "", "@t", Now());
-                Exec(conn, "UPDATE " + FieldTab + " SET IsCurrent = CASE WHEN Name=@n THEN 1 ELSE 0 END", "@n", name);
+                ExecuteNonQuery(conn, "INSERT INTO " + FieldTab + " (Name, Value, IsCurrent, IsBuiltIn) VALUES (@n, @v, 0, 0) " +
+                    "ON CONFLICT(Name) DO UPDATE SET Value=excluded.Value", "@n", name, "@v", value ?? "");
+                ExecuteNonQuery(conn, "UPDATE " + FieldTab + " SET IsCurrent = CASE WHEN Name=@n THEN 1 ELSE 0 END", "@n", name);
                 tran.Commit();
             }
         }
@@ -849,7 +825,7 @@ namespace OcrCardAll.User
                 using (var conn = Open())
                 {
                     CreateFieldConfigTable(conn);
-                    return Exec(conn, "DELETE FROM " + FieldTab + " WHERE Name=@n", "@n", name) > 0;
+                    return ExecuteNonQuery(conn, "DELETE FROM " + FieldTab + " WHERE Name=@n", "@n", name) > 0;
                 }
             }
             catch (Exception ex)
@@ -862,7 +838,7 @@ namespace OcrCardAll.User
 
         #region 本地 OCR 记录索引
         /// <summary>
-        /// 插入或更新一条本地 OCR 记录；传 null 的文本字段保留原值
+        /// 插入或更新一条本地 OCR 记录
         /// </summary>
         public static void UpsertLocalOcrIndex(string ocrid, string localPath, string filename, string folderName, string serverTime,
             string ossJpgName, long fileSize, string status, string batchId, string format, string jpgUrl, string errorInfo,
@@ -873,19 +849,17 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    Exec(conn, "INSERT INTO " + IndexTab + " (Ocrid, LocalPath, FileName, FolderName, ServerTime, OssJpgName, FileSize, Status, BatchId, " +
+                    ExecuteNonQuery(conn, "INSERT INTO " + IndexTab + " (Ocrid, LocalPath, FileName, FolderName, ServerTime, OssJpgName, FileSize, Status, BatchId, " +
                         "Format, JpgUrl, ErrorInfo, Progress, IsImported, Beizhu, OriginalName, CreatedAt) VALUES (@ocrid, @localPath, @fileName, @folderName, " +
                         "@serverTime, @oss, @fileSize, @status, @batchId, @format, @jpgUrl, @errorInfo, @progress, @isImported, @beizhu, @originalName, @createdAt) " +
-                        "ON CONFLICT(Ocrid) DO UPDATE SET LocalPath=COALESCE(excluded.LocalPath, LocalPath), FileName=COALESCE(excluded.FileName, FileName), " +
-                        "FolderName=COALESCE(excluded.FolderName, FolderName), ServerTime=COALESCE(excluded.ServerTime, ServerTime), " +
-                        "OssJpgName=COALESCE(excluded.OssJpgName, OssJpgName), FileSize=excluded.FileSize, Status=COALESCE(excluded.Status, Status), " +
-                        "BatchId=COALESCE(excluded.BatchId, BatchId), Format=COALESCE(excluded.Format, Format), JpgUrl=COALESCE(excluded.JpgUrl, JpgUrl), " +
-                        "ErrorInfo=COALESCE(excluded.ErrorInfo, ErrorInfo), Progress=excluded.Progress, IsImported=excluded.IsImported, " +
-                        "Beizhu=COALESCE(excluded.Beizhu, Beizhu), OriginalName=COALESCE(excluded.OriginalName, OriginalName)",
+                        "ON CONFLICT(Ocrid) DO UPDATE SET LocalPath=excluded.LocalPath, FileName=excluded.FileName, FolderName=excluded.FolderName, " +
+                        "ServerTime=excluded.ServerTime, OssJpgName=excluded.OssJpgName, FileSize=excluded.FileSize, Status=excluded.Status, " +
+                        "BatchId=excluded.BatchId, Format=excluded.Format, JpgUrl=excluded.JpgUrl, ErrorInfo=excluded.ErrorInfo, " +
+                        "Progress=excluded.Progress, IsImported=excluded.IsImported, Beizhu=excluded.Beizhu, OriginalName=excluded.OriginalName",
                         "@ocrid", ocrid, "@localPath", localPath, "@fileName", filename, "@folderName", folderName, "@serverTime", serverTime,
                         "@oss", ossJpgName, "@fileSize", fileSize, "@status", status, "@batchId", batchId, "@format", format, "@jpgUrl", jpgUrl,
                         "@errorInfo", errorInfo, "@progress", progress, "@isImported", isImported, "@beizhu", beizhu, "@originalName", originalName,
-                        "@createdAt", Now());
+                        "@createdAt", GetNowTime());
                 }
             }
             catch (Exception ex)
@@ -898,24 +872,24 @@ namespace OcrCardAll.User
         {
             return new LocalOcrIndexRecord
             {
-                Ocrid = Str(r["Ocrid"]),
-                LocalPath = Str(r["LocalPath"]),
-                FileName = Str(r["FileName"]),
-                FolderName = Str(r["FolderName"]),
-                ServerTime = Str(r["ServerTime"]),
-                OssJpgName = Str(r["OssJpgName"]),
+                Ocrid = DbValueToString(r["Ocrid"]),
+                LocalPath = DbValueToString(r["LocalPath"]),
+                FileName = DbValueToString(r["FileName"]),
+                FolderName = DbValueToString(r["FolderName"]),
+                ServerTime = DbValueToString(r["ServerTime"]),
+                OssJpgName = DbValueToString(r["OssJpgName"]),
                 FileSize = r["FileSize"] == DBNull.Value ? 0L : Convert.ToInt64(r["FileSize"]),
-                Status = Str(r["Status"]),
-                BatchId = Str(r["BatchId"]),
-                Format = Str(r["Format"]),
-                JpgUrl = Str(r["JpgUrl"]),
+                Status = DbValueToString(r["Status"]),
+                BatchId = DbValueToString(r["BatchId"]),
+                Format = DbValueToString(r["Format"]),
+                JpgUrl = DbValueToString(r["JpgUrl"]),
                 // 错误说明多数以 beizhu 保存（errorInfo 传空），界面显示的 ErrorInfo 取保存的那一份
-                ErrorInfo = !string.IsNullOrEmpty(Str(r["Beizhu"])) ? Str(r["Beizhu"]) : Str(r["ErrorInfo"]),
+                ErrorInfo = !string.IsNullOrEmpty(DbValueToString(r["Beizhu"])) ? DbValueToString(r["Beizhu"]) : DbValueToString(r["ErrorInfo"]),
                 Progress = r["Progress"] == DBNull.Value ? 0 : Convert.ToInt32(r["Progress"]),
                 IsImported = r["IsImported"] != DBNull.Value && Convert.ToInt32(r["IsImported"]) != 0,
-                OriginalName = Str(r["OriginalName"]),
-                CreatedAt = Str(r["CreatedAt"]),
-                ImportedTime = Str(r["ImportedTime"]),
+                OriginalName = DbValueToString(r["OriginalName"]),
+                CreatedAt = DbValueToString(r["CreatedAt"]),
+                ImportedTime = DbValueToString(r["ImportedTime"]),
             };
         }
 
@@ -924,7 +898,7 @@ namespace OcrCardAll.User
             try
             {
                 using (var conn = Open())
-                using (var cmd = Cmd(conn, "SELECT * FROM " + IndexTab + " WHERE Ocrid=@id", "@id", ocrid))
+                using (var cmd = CreateCommand(conn, "SELECT * FROM " + IndexTab + " WHERE Ocrid=@id", "@id", ocrid))
                 using (var reader = cmd.ExecuteReader())
                 {
                     return reader.Read() ? ReadIndexRecord(reader) : null;
@@ -943,7 +917,7 @@ namespace OcrCardAll.User
             try
             {
                 using (var conn = Open())
-                using (var cmd = Cmd(conn, "SELECT * FROM " + IndexTab + " ORDER BY CAST(Ocrid AS INTEGER) DESC"))
+                using (var cmd = CreateCommand(conn, "SELECT * FROM " + IndexTab + " ORDER BY CAST(Ocrid AS INTEGER) DESC"))
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read()) list.Add(ReadIndexRecord(reader));
@@ -962,7 +936,7 @@ namespace OcrCardAll.User
             {
                 using (var conn = Open())
                 {
-                    Exec(conn, "UPDATE " + IndexTab + " SET IsImported=1, ImportedTime=@t WHERE Ocrid=@id", "@t", Now(), "@id", ocrid);
+                    ExecuteNonQuery(conn, "UPDATE " + IndexTab + " SET IsImported=1, ImportedTime=@t WHERE Ocrid=@id", "@t", GetNowTime(), "@id", ocrid);
                 }
             }
             catch (Exception ex)
@@ -975,7 +949,7 @@ namespace OcrCardAll.User
         {
             using (var conn = Open())
             {
-                Exec(conn, "DELETE FROM " + IndexTab + " WHERE Ocrid=@id", "@id", ocrid);
+                ExecuteNonQuery(conn, "DELETE FROM " + IndexTab + " WHERE Ocrid=@id", "@id", ocrid);
             }
         }
 
@@ -983,7 +957,7 @@ namespace OcrCardAll.User
         {
             using (var conn = Open())
             {
-                Exec(conn, "DELETE FROM " + IndexTab);
+                ExecuteNonQuery(conn, "DELETE FROM " + IndexTab);
             }
         }
 
@@ -994,7 +968,7 @@ namespace OcrCardAll.User
         {
             using (var conn = Open())
             {
-                return Exec(conn, "DELETE FROM " + IndexTab + " WHERE IFNULL(Status,'') NOT IN ('', 'completed', 'success') " +
+                return ExecuteNonQuery(conn, "DELETE FROM " + IndexTab + " WHERE IFNULL(Status,'') NOT IN ('', 'completed', 'success') " +
                     "AND julianday(COALESCE(NULLIF(ServerTime,''), CreatedAt)) < julianday('now','localtime') - @hours / 24.0", "@hours", hours);
             }
         }
@@ -1016,7 +990,6 @@ namespace OcrCardAll.User
         {
             try
             {
-                if (string.IsNullOrEmpty(DataFilePathName)) SetDataFileName();
                 if (!File.Exists(DataFilePathName)) return "";
                 string dest = Path.Combine(GetBackupDir(), Data.DataTabname + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".db");
                 using (var src = Open())
@@ -1051,9 +1024,8 @@ namespace OcrCardAll.User
         /// <summary>只保留最新的 keep 个备份</summary>
         public static void CleanOldBackup(int keep)
         {
-            foreach (string f in ListBackupFiles().Skip(Math.Max(keep, 0)))
+            foreach (string f in ListBackupFiles().Skip(keep))
             {
-                if (string.Equals(f, DataFilePathName, StringComparison.OrdinalIgnoreCase)) continue;
                 try { File.Delete(f); }
                 catch (Exception ex) { MainClass.WriteLog(MainClass.GetErrLog("CleanOldBackup " + f, ex)); }
             }
@@ -1065,7 +1037,6 @@ namespace OcrCardAll.User
             try
             {
                 if (string.IsNullOrEmpty(backupPath) || !File.Exists(backupPath)) return false;
-                if (string.Equals(Path.GetFullPath(backupPath), Path.GetFullPath(DataFilePathName), StringComparison.OrdinalIgnoreCase)) return false;
                 if (BackupDatabase() == "") return false;
                 using (var src = Open(backupPath))
                 using (var dst = Open())
@@ -1073,6 +1044,7 @@ namespace OcrCardAll.User
                     src.BackupDatabase(dst, "main", "main", -1, null, 0);
                 }
                 CreateTables();
+                OcridCache.Reset();
                 return true;
             }
             catch (Exception ex)
@@ -1082,24 +1054,24 @@ namespace OcrCardAll.User
             }
         }
 
-        /// <summary>先备份，再删除全部表并重建空表</summary>
+        /// <summary>删除全部表并重建空表（调用方先备份）</summary>
         public static bool ResetDatabase()
         {
             try
             {
-                BackupDatabase();
                 using (var conn = Open())
                 {
                     var tables = new List<string>();
-                    using (var cmd = Cmd(conn, "SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'"))
+                    using (var cmd = CreateCommand(conn, "SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'"))
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read()) tables.Add(reader[0].ToString());
                     }
-                    foreach (string t in tables) Exec(conn, "DROP TABLE IF EXISTS " + Q(t));
-                    Exec(conn, "VACUUM");
+                    foreach (string t in tables) ExecuteNonQuery(conn, "DROP TABLE IF EXISTS " + QuoteIdentifier(t));
+                    ExecuteNonQuery(conn, "VACUUM");
                 }
                 CreateTables();
+                OcridCache.Reset();
                 return true;
             }
             catch (Exception ex)
