@@ -131,6 +131,7 @@ namespace OcrCardAll.User
                 ExecuteNonQuery(conn, "CREATE TABLE IF NOT EXISTS " + ImageTab + " (Id INTEGER PRIMARY KEY AUTOINCREMENT, SortId INTEGER, " +
                     "ocrjpgPath TEXT UNIQUE, FilePath TEXT, Extension TEXT, FileName TEXT, ModifiedTime TEXT, " +
                     "OssUploaded TEXT DEFAULT '0', OssJpgName TEXT DEFAULT '', Format TEXT DEFAULT '', OcrStatus INTEGER DEFAULT 0, CreatedTime TEXT)");
+                CreateCardTable(conn);  // 结果表也在启动时建好，读取时不再另建
             }
         }
 
