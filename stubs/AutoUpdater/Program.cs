@@ -1,8 +1,6 @@
 // Stand-in for the program's updater AutoUpdater.exe, started by MainClass in two ways:
-//   AutoUpdater.exe "<installer url>" "<exe path>"   download the installer into the exe's folder (or the temp
-//                                                    folder when that one is not writable) and start it;
-//   AutoUpdater.exe null <dll url> true              download the DLL into the program folder (this exe's folder),
-//                                                    replacing an existing one only when the third argument is "true".
+//   AutoUpdater.exe "<installer url>" "<exe path>"   download the installer into the exe's folder and start it;
+//   AutoUpdater.exe null <dll url> true              download the DLL into the program folder (this exe's folder).
 // Exit code 0 on success, 1 on failure; messages go to the console.
 using System;
 using System.Diagnostics;
@@ -15,11 +13,6 @@ namespace AutoUpdater
     {
         private static int Main(string[] args)
         {
-            if (args.Length < 2)
-            {
-                Console.Error.WriteLine("usage: AutoUpdater.exe \"<installer url>\" \"<exe path>\"  |  AutoUpdater.exe null <dll url> true");
-                return 1;
-            }
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             try
             {
@@ -27,13 +20,7 @@ namespace AutoUpdater
                 {
                     string folder = AppDomain.CurrentDomain.BaseDirectory;
                     string target = Path.Combine(folder, FileNameOf(args[1]));
-                    bool overwrite = args.Length > 2 && args[2].Equals("true", StringComparison.OrdinalIgnoreCase);
-                    if (File.Exists(target) && !overwrite)
-                    {
-                        Console.WriteLine("已存在，未替换: " + target);
-                        return 0;
-                    }
-                    Save(Download(args[1]), target);
+                    File.WriteAllBytes(target, Download(args[1]));
                     Console.WriteLine("已下载: " + target);
                     return 0;
                 }
@@ -42,15 +29,7 @@ namespace AutoUpdater
                 string exeFolder = Path.GetDirectoryName(Path.GetFullPath(args[1]));
                 byte[] setup = Download(args[0]);
                 string path = Path.Combine(exeFolder, installer);
-                try
-                {
-                    Save(setup, path);
-                }
-                catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
-                {
-                    path = Path.Combine(Path.GetTempPath(), installer);
-                    Save(setup, path);
-                }
+                File.WriteAllBytes(path, setup);
                 Console.WriteLine("已下载安装程序: " + path);
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(path) });
                 return 0;
@@ -76,15 +55,6 @@ namespace AutoUpdater
             {
                 return client.DownloadData(url);
             }
-        }
-
-        /// <summary>Writes beside the target first, so a failed write leaves the old file in place.</summary>
-        private static void Save(byte[] data, string target)
-        {
-            string part = target + ".download";
-            File.WriteAllBytes(part, data);
-            if (File.Exists(target)) File.Delete(target);
-            File.Move(part, target);
         }
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for the program's web service (the site, its OSS object storage and the recognition task
 // service). One HttpListener on the service base address (OCRCARDALL_SERVICE, e.g. http://127.0.0.1:8090/)
 // answers every request of the protocol the client parses; OcrWebSocket serves the push channel on the same
-// host's port 8282. State is kept in memory; uploaded JPEGs, result files and the error log go to the data
-// folder it is given. Recognition is plain: the values are computed from the stored image.
+// host's port 8282. State is kept in memory; uploaded JPEGs and result files go to the data folder it is
+// given. Recognition is plain: the values are computed from the stored image.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -25,11 +25,10 @@ namespace OcrService
         private const string AccessKeyId = "STANDINOSSKEY0001";         // OSS access key of the stand-in
         private const string AccessKeySecret = "stand-in-oss-secret";
         private const string Bucket = "hd-hz-oss";                      // the bucket the client names
-        private const string AutoUpVer = "1.0.0.0";
 
         private class User
         {
-            public string Name, Password, LoginTime = "";
+            public string Name, Password, RemainDays, LoginTime = "";
             public int Rank, Coins, Mid;
         }
 
@@ -63,9 +62,8 @@ namespace OcrService
         public Action<string> Log { get; set; }
 
         /// <param name="baseUrl">service base, e.g. http://127.0.0.1:8090/ (the trailing slash is added if missing)</param>
-        /// <param name="usersFile">one account a line: user,password,intrank,coins (blank lines and # comments skipped)</param>
-        /// <param name="dataFolder">stores ocrdir/ (uploaded JPEGs), ocrresult/ (result files), errlog.txt; dll/ is served
-        /// as the update folder; a service.json there replaces the built-in menus and price lists</param>
+        /// <param name="usersFile">one account a line: user,password,intrank,coins[,remainDays] (blank lines and # comments skipped)</param>
+        /// <param name="dataFolder">stores ocrdir/ (uploaded JPEGs), ocrresult/ (result files); dll/ is served as the update folder</param>
         /// <param name="wsPort">WebSocket port on the same host (the client always uses 8282; 0 picks a free one)</param>
         /// <param name="newerVersion">version offered as an update, e.g. 9.0.0.0 (null: none)</param>
         public OcrServer(string baseUrl, string usersFile, string dataFolder, int wsPort = 8282, string newerVersion = null)
@@ -91,21 +89,14 @@ namespace OcrService
                     Password = p[1].Trim(),
                     Rank = int.Parse(p[2].Trim()),
                     Coins = int.Parse(p[3].Trim()),
+                    RemainDays = p.Length > 4 ? p[4].Trim() : "",
                     Mid = 1000 + n
                 };
             }
 
-            string own = Path.Combine(DataFolder, "service.json");
-            if (File.Exists(own))
-            {
-                _data = JObject.Parse(File.ReadAllText(own, Encoding.UTF8));
-            }
-            else
-            {
-                using (var s = typeof(OcrServer).Assembly.GetManifestResourceStream("service.json"))
-                using (var r = new StreamReader(s, Encoding.UTF8))
-                    _data = JObject.Parse(r.ReadToEnd());
-            }
+            using (var s = typeof(OcrServer).Assembly.GetManifestResourceStream("service.json"))
+            using (var r = new StreamReader(s, Encoding.UTF8))
+                _data = JObject.Parse(r.ReadToEnd());
         }
 
         public void Start()
@@ -260,16 +251,9 @@ namespace OcrService
 
         private static int ServeFile(HttpListenerContext ctx, string folder, string name, string contentType)
         {
-            string file = SafePath(folder, name);
-            if (file == null || !File.Exists(file)) return Send(ctx, 404, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("404 Not Found"));
+            string file = Path.Combine(folder, name);
+            if (!File.Exists(file)) return Send(ctx, 404, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("404 Not Found"));
             return Send(ctx, 200, contentType, File.ReadAllBytes(file));
-        }
-
-        /// <summary>folder + name, or null when name is empty or climbs out of the folder.</summary>
-        private static string SafePath(string folder, string name)
-        {
-            if (string.IsNullOrEmpty(name) || name.Split('/', '\\').Any(s => s == ".." || s == "")) return null;
-            return Path.Combine(folder, name.Replace('/', Path.DirectorySeparatorChar));
         }
 
         private static string Md5(string s)
@@ -327,7 +311,7 @@ namespace OcrService
                     else u = null;
                 }
             }
-            if (u == null) return new JObject { ["mid"] = 0, ["mmd5"] = "", ["msg"] = "用户名或密码错误" };
+            if (u == null) return new JObject { ["mid"] = 0, ["mmd5"] = "" };
             lock (_lock)
             {
                 return new JObject
@@ -368,7 +352,7 @@ namespace OcrService
                     ["ip"] = req.RemoteEndPoint.Address.ToString(),
                     ["ieface"] = FaceId(u),
                     ["reg_user"] = "1",
-                    ["remainDays"] = "30"
+                    ["remainDays"] = u.RemainDays
                 };
             }
         }
@@ -381,7 +365,7 @@ namespace OcrService
             {
                 ["isup"] = isup ? "true" : "false",
                 ["UpdateStr"] = isup ? "新版本V" + newer + "已发布。" : "",
-                ["info"] = "webtime=" + UnixNow() + ",AutoUpVer=" + AutoUpVer + ","
+                ["info"] = "webtime=" + UnixNow() + ","
             };
         }
 
@@ -419,12 +403,7 @@ namespace OcrService
                     if (eq > 0) entry[part.Substring(0, eq)] = part.Substring(eq + 1);
                 }
             }
-            lock (_lock)
-            {
-                _errLogs.Add(entry);
-                File.AppendAllText(Path.Combine(DataFolder, "errlog.txt"),
-                    string.Join(" | ", entry.Select(kv => kv.Key + "=" + kv.Value)) + Environment.NewLine, new UTF8Encoding(false));
-            }
+            lock (_lock) _errLogs.Add(entry);
             return Send(ctx, 200, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("ok"));
         }
 
@@ -565,8 +544,7 @@ namespace OcrService
         private int Oss(HttpListenerContext ctx, string key)
         {
             var req = ctx.Request;
-            string file = SafePath(DataFolder, key);
-            if (file == null) return OssError(ctx, 400, "InvalidObjectName", "The object name is not valid.");
+            string file = Path.Combine(DataFolder, key);
 
             if (req.HttpMethod == "PUT")
             {
@@ -586,12 +564,8 @@ namespace OcrService
                 using (var md5 = MD5.Create()) etag = string.Concat(md5.ComputeHash(body.ToArray()).Select(b => b.ToString("X2")));
                 return Send(ctx, 200, "text/plain", new byte[0], "x-oss-request-id", Guid.NewGuid().ToString("N").ToUpperInvariant(), "ETag", "\"" + etag + "\"");
             }
-            if (req.HttpMethod == "GET" || req.HttpMethod == "HEAD")
-            {
-                if (!File.Exists(file)) return OssError(ctx, 404, "NoSuchKey", "The specified key does not exist.");
-                return Send(ctx, 200, "image/jpeg", File.ReadAllBytes(file), "x-oss-request-id", Guid.NewGuid().ToString("N").ToUpperInvariant());
-            }
-            return OssError(ctx, 405, "MethodNotAllowed", "The specified method is not allowed against this resource.");
+            if (!File.Exists(file)) return OssError(ctx, 404, "NoSuchKey", "The specified key does not exist.");
+            return Send(ctx, 200, "image/jpeg", File.ReadAllBytes(file), "x-oss-request-id", Guid.NewGuid().ToString("N").ToUpperInvariant());
         }
 
         #endregion
@@ -630,14 +604,12 @@ namespace OcrService
                 u.Coins -= cost;
 
                 string batch = DateTime.Now.ToString("yyyyMMddHHmmss") + (++_nextBatch).ToString("D4");
-                var ids = new JArray();
                 foreach (string img in images)
                 {
                     var t = new OcrTask { Id = ++_nextTaskId, Mid = u.Mid, BatchId = batch, Format = format, JpgUrl = img, Fields = fields, CreatedAt = Now() };
                     _tasks[t.Id] = t;
-                    ids.Add(t.Id);
                 }
-                return new JObject { ["batch_id"] = batch, ["task_ids"] = ids, ["count"] = images.Count, ["money"] = u.Coins.ToString() };
+                return new JObject { ["batch_id"] = batch };
             }
         }
 
@@ -654,8 +626,7 @@ namespace OcrService
                 ["beizhu"] = "",
                 ["created_at"] = t.CreatedAt,
                 ["create_time"] = t.CreatedAt,
-                ["jpgurl"] = t.JpgUrl,
-                ["format"] = t.Format
+                ["jpgurl"] = t.JpgUrl
             };
         }
 
@@ -677,8 +648,8 @@ namespace OcrService
         /// <summary>Writes the result file of a task from its stored image, or fails the task when there is none.</summary>
         private void Recognize(OcrTask t)
         {
-            string image = SafePath(DataFolder, "ocrdir/" + t.JpgUrl + ".jpg");
-            byte[] bytes = image != null && File.Exists(image) ? File.ReadAllBytes(image) : null;
+            string image = Path.Combine(DataFolder, "ocrdir/" + t.JpgUrl + ".jpg");
+            byte[] bytes = File.Exists(image) ? File.ReadAllBytes(image) : null;
             int w = 0, h = 0;
             if (bytes != null) JpegSize(bytes, out w, out h);
             if (bytes == null || w == 0)
@@ -702,7 +673,6 @@ namespace OcrService
                 ["success"] = true,
                 ["ocrid"] = t.Id.ToString(),
                 ["created_at"] = Now(),
-                ["format"] = t.Format,
                 ["xlsjson"] = new JArray(item)
             };
             string dir = Path.Combine(DataFolder, "ocrresult");
@@ -803,7 +773,7 @@ namespace OcrService
                 {
                     task = mine.FirstOrDefault(t => t.Id.ToString() == q["ocrid"]);
                     if (task == null) answer = new JObject { ["code"] = 404, ["msg"] = "任务不存在" };
-                    else if (q["retryCount"] == "0" && (task.Status == "failed" || task.Status == "timeout"))
+                    else if (q["retryCount"] == "0" && (task.Status == "failed" || task.Status == "timeout" || task.Status == "pending"))
                     {
                         // a retry: the task is queued again
                         task.Status = "pending"; task.Step = 0; task.Progress = 0; task.ErrorInfo = ""; task.Filename = "";
@@ -864,14 +834,6 @@ namespace OcrService
                 {
                     foreach (var t in mine) Remove(t);
                     answer = new JObject { ["code"] = 1, ["count"] = mine.Count };
-                }
-                else if (q["getimportlist"] != null)
-                {
-                    var list = ofFormat.Where(t => t.Status == "completed").OrderByDescending(t => t.Id).ToList();
-                    var o = Paged(list, page, limit);
-                    o["list"] = new JArray(list.Skip((page - 1) * limit).Take(limit)
-                        .Select(t => new JObject { ["url"] = t.Filename, ["id"] = t.Id, ["ocrid"] = t.Id, ["created_at"] = t.CreatedAt }));
-                    answer = o;
                 }
                 else answer = new JObject { ["code"] = 400, ["msg"] = "未知请求" };
             }

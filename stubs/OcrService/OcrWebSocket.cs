@@ -1,7 +1,7 @@
 // Stand-in for the service's push channel ws://<host>:8282 (plain ws, no path, no sub-protocol, no
 // authentication). Mono's HttpListener cannot accept WebSockets, so this is a TcpListener doing the RFC 6455
-// handshake and framing by hand. Text frames carry JSON: the client sends bind / ping / pong, the server
-// answers bind_ack / pong, pings every 30 s and pushes ocr_done when a bound task finishes.
+// handshake and framing by hand. Text frames carry JSON: the client sends bind / ping, the server answers
+// bind_ack / pong and pushes ocr_done when a bound task finishes.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -30,7 +30,6 @@ namespace OcrService
         private readonly Func<string, JObject> _finalMessage;
         private readonly List<Conn> _conns = new List<Conn>();
         private readonly object _lock = new object();
-        private Timer _pingTimer;
         private volatile bool _stopped;
 
         public int Port { get; private set; }
@@ -47,13 +46,11 @@ namespace OcrService
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             new Thread(AcceptLoop) { IsBackground = true, Name = "OcrWebSocket.accept" }.Start();
-            _pingTimer = new Timer(_ => { foreach (var c in Snapshot()) Send(c, new JObject { ["type"] = "ping" }); }, null, 30000, 30000);
         }
 
         public void Dispose()
         {
             _stopped = true;
-            try { _pingTimer?.Dispose(); } catch { }
             try { _listener.Stop(); } catch { }
             foreach (var c in Snapshot()) Close(c);
         }
@@ -112,7 +109,6 @@ namespace OcrService
                         SendFrame(c, 0x8, payload.Take(2).ToArray());
                         break;
                     }
-                    if (opcode == 0x9) { SendFrame(c, 0xA, payload); continue; } // ping frame
                     if (opcode == 0xA) continue;                                   // pong frame
                     if (opcode == 0x1 || opcode == 0x2) message.SetLength(0);
                     message.Write(payload, 0, payload.Length);
@@ -146,10 +142,9 @@ namespace OcrService
                 if (done != null) lock (_lock) still = c.Bound.Remove(ocrid);
                 if (still) Send(c, done);
             }
-            // "pong" (the answer to our ping) needs nothing
         }
 
-        /// <summary>Reads the HTTP upgrade request and answers 101 with Sec-WebSocket-Accept (or 400).</summary>
+        /// <summary>Reads the HTTP upgrade request and answers 101 with Sec-WebSocket-Accept.</summary>
         private static bool Handshake(Stream s)
         {
             var head = new StringBuilder();
@@ -160,31 +155,20 @@ namespace OcrService
                 head.Append((char)one[0]);
             }
             string key = null;
-            bool upgrade = false;
             foreach (string line in head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int colon = line.IndexOf(':');
                 if (colon < 0) continue;
                 string name = line.Substring(0, colon).Trim(), value = line.Substring(colon + 1).Trim();
                 if (name.Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase)) key = value;
-                if (name.Equals("Upgrade", StringComparison.OrdinalIgnoreCase) && value.Equals("websocket", StringComparison.OrdinalIgnoreCase)) upgrade = true;
             }
-            string answer;
-            if (key == null || !upgrade)
-            {
-                answer = "HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
-            }
-            else
-            {
-                string accept;
-                using (var sha1 = SHA1.Create())
-                    accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-                answer = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n";
-            }
-            byte[] bytes = Encoding.ASCII.GetBytes(answer);
+            string accept;
+            using (var sha1 = SHA1.Create())
+                accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            byte[] bytes = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
             s.Write(bytes, 0, bytes.Length);
             s.Flush();
-            return key != null && upgrade;
+            return true;
         }
 
         private static bool ReadExactly(Stream s, byte[] buf, int count)

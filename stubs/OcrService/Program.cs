@@ -13,7 +13,7 @@ namespace OcrService
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("usage: OcrService.exe <base url> <users file: user,password,intrank,coins a line> <data folder> [newer version] [ws port]");
+                Console.Error.WriteLine("usage: OcrService.exe <base url> <users file: user,password,intrank,coins[,remainDays] a line> <data folder> [newer version] [ws port]");
                 return 1;
             }
             string newer = args.Length > 3 && args[3] != "" && args[3] != "-" ? args[3] : null;

@@ -6,20 +6,17 @@ using System.Drawing.Imaging;
 
 namespace WIA
 {
-    public enum WiaDeviceType { UnspecifiedDeviceType = 0, ScannerDeviceType = 1, CameraDeviceType = 2, VideoDeviceType = 3 }
+    public enum WiaDeviceType { ScannerDeviceType = 1 }
 
-    public enum WiaImageIntent { UnspecifiedIntent = 0, ColorIntent = 1, GrayscaleIntent = 2, TextIntent = 4 }
+    public enum WiaImageIntent { TextIntent = 4 }
 
-    public enum WiaImageBias { MinimizeSize = 65536, MaximizeQuality = 131072 }
+    public enum WiaImageBias { MaximizeQuality = 131072 }
 
     public class ImageFile
     {
-        public int Width { get; } = 1240;
-        public int Height { get; } = 1754;
-
         public void SaveFile(string Filename)
         {
-            using (var bmp = new Bitmap(Width, Height))
+            using (var bmp = new Bitmap(1240, 1754))
             using (var g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);

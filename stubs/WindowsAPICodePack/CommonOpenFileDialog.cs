@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
-    public enum CommonFileDialogResult { None = 0, Ok = 1, Cancel = 2 }
+    public enum CommonFileDialogResult { Ok = 1, Cancel = 2 }
 
     public class CommonOpenFileDialog
     {

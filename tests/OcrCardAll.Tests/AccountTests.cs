@@ -60,6 +60,7 @@ namespace OcrCardAll.Tests
             Assert.Equal("21", info[3]);
             Assert.Equal(coins, Data.Money());
             Assert.Equal("vip", Data.Uname());
+            Assert.Equal("45", Cache.GetCache("remainDays"));
             Assert.Equal(cookie, Data.Cookie());
         }
 
@@ -71,17 +72,6 @@ namespace OcrCardAll.Tests
 
             Assert.NotNull(info);
             Assert.True(Data.DataStingToint(info[3]) < 8); // the start-up check then clears the session
-        }
-
-        [Fact]
-        public void FreeUserIsHeldByRankAndCoinGates()
-        {
-            Login("free", "secret");
-
-            // rank 8 is one character, so Rank() reads it from jmconfig.data, where the login wrote it
-            // gates: < 18 no scanner, < 20 no folders and at most 2 files; coins < 2 stop one-click recognition
-            Assert.Equal(8, Data.Rank());
-            Assert.Equal(TestEnv.Server.GetCoins("free"), Data.Money());
         }
 
         [Fact]

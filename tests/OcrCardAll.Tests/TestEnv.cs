@@ -22,7 +22,7 @@ namespace OcrCardAll.Tests
             Directory.CreateDirectory(data);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             string users = Path.Combine(Root, "users.txt");
-            File.WriteAllText(users, "vip,secret,21,100\nfree,secret,8,1\n");
+            File.WriteAllText(users, "vip,secret,21,100,45\nfree,secret,8,1\n");
             string baseUrl = "http://127.0.0.1:" + OcrServer.FreeTcpPort() + "/";
             Server = new OcrServer(baseUrl, users, Path.Combine(Root, "service"));
             Server.Start();
