@@ -5,7 +5,7 @@ using Xunit;
 
 namespace OcrCardAll.MagickTests
 {
-    /// <summary>J24: the picture edits PicEdit makes through Pic.</summary>
+    /// <summary>J24: the picture edits PicEdit makes through Pic, and the portrait cut out of a result.</summary>
     public class EditPictureTests
     {
         public EditPictureTests() { TestEnv.Ensure(); }
@@ -63,14 +63,36 @@ namespace OcrCardAll.MagickTests
         }
 
         [Theory]
-        [InlineData(400, true, true)]    // 300 < 400: may still be enlarged
-        [InlineData(300, true, false)]
-        [InlineData(200, false, true)]   // 300 > 200: may still be reduced
-        [InlineData(300, false, false)]
-        public void MssMaxWhComparesTheLongestSide(int max, bool isMax, bool expected)
+        [InlineData(200, true)]   // 300 > 200: may still be reduced
+        [InlineData(300, false)]
+        public void MssMaxWhComparesTheLongestSide(int max, bool expected)
         {
             string pic = Img.Make(Path.Combine(TestEnv.NewDir(), "p.jpg"), 150, 300, MagickColors.White);
-            Assert.Equal(expected, Pic.MssMaxWh(pic, max, isMax, false));
+            Assert.Equal(expected, Pic.MssMaxWh(pic, max, false, false));
+        }
+
+        [Fact]
+        public void PreviewIsWrittenAt96Dpi()
+        {
+            // a 300 dpi scan: WPF shows the preview at its pixel size, where PicEdit puts crops and lines, only at 96 dpi
+            string dir = TestEnv.NewDir();
+            string scan = Path.Combine(dir, "scan.jpg");
+            using (MagickImage image = new MagickImage(MagickColors.White, 200, 100))
+            {
+                image.Density = new Density(300);
+                image.Write(scan);
+            }
+            string preview = Path.Combine(dir, "preview.jpg");
+            Pic.GetSmallsx(scan, 0.5m, preview);
+            Assert.Equal(new Density(96, DensityUnit.PixelsPerInch), new MagickImageInfo(preview).Density);
+        }
+
+        [Fact]
+        public void PortraitBoxOutsideThePictureGivesNoPortrait()
+        {
+            // a box past the right edge: no portrait, and no throw that would lose the whole record
+            Cache.UpdateContent("upjpgname", Img.Make(Path.Combine(TestEnv.NewDir(), "small.jpg"), 100, 100, MagickColors.White));
+            Assert.Equal("", NpoiClass.FigureToBase64("{\"x\":200,\"y\":0,\"w\":50,\"h\":50,\"angle\":90}"));
         }
 
         [Theory]

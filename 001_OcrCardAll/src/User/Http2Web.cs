@@ -287,8 +287,9 @@ namespace OcrCardAll.User
         public static bool OcrFileSave(string content, string picpathname, ListView ocrCardlistView, TextBlock datatj ,string ossurl = "")
         {
             string yuanwenjstr = Cache.GetCache("Yuanwenj");
-            // NpoiClass.FigureToBase64 cuts the portrait (照片) out of this picture
-            Cache.UpdateContent("upjpgname", picpathname);
+            // NpoiClass.FigureToBase64 cuts the portrait (照片) out of the uploaded picture of that OSS name, else out of this one
+            string upjpgname = string.IsNullOrEmpty(ossurl) ? null : SQLiteCalss.GetFieldValue("ocrjpgPath", "OssJpgName", ossurl) as string;
+            Cache.UpdateContent("upjpgname", upjpgname ?? picpathname);
             try
             {
 

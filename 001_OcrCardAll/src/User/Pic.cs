@@ -33,8 +33,7 @@ namespace OcrCardAll.User
         const int DocDpi = 150, DocPageW = 1240, DocPageH = 1754, DocMargin = 100;
 
         #region 文件及文件夹
-        // CreateFolder、CopyFile、DeleteFile、RedText 在 Data 的静态初始化中就会调用（File.cs），
-        // 因此这几个方法不使用 Data，也不走 MainClass.WriteLog（它会再次进入 Data.JmOcrSavePath）。
+        // 以下四个方法在 Data 初始化时就会调用，出错只写 Console
 
         /// <summary>
         /// 读取文本文件内容，文件不存在返回空
@@ -136,7 +135,7 @@ namespace OcrCardAll.User
             {
                 foreach (string jpg in Directory.GetFiles(Data.JmOcrFile(), "*.jpg", SearchOption.TopDirectoryOnly))
                 {
-                    if (Convert.ToInt32(SQLiteCalss.GetOcrStatusByOcrJpgPath(jpg)) == 1)
+                    if (SQLiteCalss.GetOcrStatusByOcrJpgPath(jpg) == 1)
                     {
                         DeleteFile(jpg);
                     }
@@ -146,7 +145,7 @@ namespace OcrCardAll.User
         }
 
         /// <summary>
-        /// 从文件名末尾的数字取页码/排序号，如 name.tif12.jpg 为 12，name0.jpg 为 1（最小为 1，同 AddImageItemToListView）
+        /// 从文件名末尾的数字取页码/排序号，如 name.tif12.jpg 为 12，name0.jpg 为 1（最小为 1）
         /// </summary>
         public static int FilePage(string fileName)
         {
@@ -201,7 +200,6 @@ namespace OcrCardAll.User
             {
                 MagickImageInfo info = new MagickImageInfo(path);
                 uint longSide = Math.Max(info.Width, info.Height);
-                if (longSide == 0 || max <= 0) return 1;
                 decimal times = (decimal)max / longSide;
                 if (noEnlarge && times > 1) times = 1;
                 return times;
@@ -235,12 +233,7 @@ namespace OcrCardAll.User
                         uint h = (uint)Math.Max(1, Math.Round(image.Height * times));
                         image.Resize(new MagickGeometry(w, h) { IgnoreAspectRatio = true });
                     }
-                    // 透明背景转 JPG 会变黑，铺白底
-                    if (image.HasAlpha)
-                    {
-                        image.BackgroundColor = MagickColors.White;
-                        image.Alpha(AlphaOption.Remove);
-                    }
+                    FlattenOnWhite(image);
                     if (ocrJpg)
                     {
                         // 先按 EXIF 方向摆正再去掉附加信息，否则手机照片会变成横的
@@ -248,6 +241,8 @@ namespace OcrCardAll.User
                         image.Strip();
                     }
                     image.Quality = ocrJpg ? 90u : 80u;
+                    // 按 96dpi 写入：WPF 按像素大小显示，编辑器的裁切和画线才对得上
+                    image.Density = new Density(96);
                     image.Format = MagickFormat.Jpeg;
                     image.Write(dest);
                 }
@@ -261,7 +256,7 @@ namespace OcrCardAll.User
         }
 
         /// <summary>
-        /// 图片最长边与 max 比较：isMax 为 true 时须小于 max（还能放大），false 时须大于 max（还能缩小）
+        /// 图片最长边须大于 max（还能缩小）；isMax 未使用
         /// </summary>
         public static bool MssMaxWh(string path, int max, bool isMax, bool msn)
         {
@@ -269,8 +264,8 @@ namespace OcrCardAll.User
             {
                 MagickImageInfo info = new MagickImageInfo(path);
                 uint longSide = Math.Max(info.Width, info.Height);
-                bool ok = isMax ? longSide < max : longSide > max;
-                if (!ok && msn) MainClass.InfoMsn(isMax ? "图片已经是最大了！" : "图片已经是最小了！");
+                bool ok = longSide > max;
+                if (!ok && msn) MainClass.InfoMsn("图片已经是最小了！");
                 return ok;
             }
             catch (Exception ex)
@@ -285,7 +280,7 @@ namespace OcrCardAll.User
         /// </summary>
         public static decimal PerctangleToDecimal(string percentText)
         {
-            string s = (percentText ?? "").Trim().TrimEnd('%').Trim();
+            string s = percentText.Trim().TrimEnd('%').Trim();
             if (decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal d) && d > 0)
             {
                 return d / 100;
@@ -307,7 +302,6 @@ namespace OcrCardAll.User
                 {
                     path = Path.Combine(Data.JmOcrFile(), nameOrPath + ".jpg");
                 }
-                if (!File.Exists(path)) return;
                 using (MagickImage image = new MagickImage(path))
                 {
                     image.AutoOrient();
@@ -344,9 +338,9 @@ namespace OcrCardAll.User
         public static string RotateImage(string path, int angle)
         {
             if (angle % 360 == 0) return path;
-            string outPath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_rotate.jpg");
             try
             {
+                string outPath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_rotate.jpg");
                 using (MagickImage image = new MagickImage(path))
                 {
                     image.BackgroundColor = MagickColors.White;
@@ -397,12 +391,11 @@ namespace OcrCardAll.User
         {
             try
             {
-                double z = zoom > 0 ? (double)zoom : 1;
                 using (MagickImage image = new MagickImage(picPath))
                 using (MagickImage overlay = new MagickImage(overlayPath))
                 {
-                    uint w = (uint)Math.Max(1, Math.Round(overlay.Width / z));
-                    uint h = (uint)Math.Max(1, Math.Round(overlay.Height / z));
+                    uint w = (uint)Math.Max(1, Math.Round(overlay.Width / (double)zoom));
+                    uint h = (uint)Math.Max(1, Math.Round(overlay.Height / (double)zoom));
                     overlay.Resize(new MagickGeometry(w, h) { IgnoreAspectRatio = true });
                     image.Composite(overlay, 0, 0, CompositeOperator.Over);
                     image.Write(picPath);
@@ -412,7 +405,7 @@ namespace OcrCardAll.User
         }
 
         /// <summary>
-        /// 长图（高超过 Data.cutAuto 且高宽比超过 2.8，同 PicTooNarrow 的“过窄”）按高度等分切成几张，
+        /// 长图（高超过 Data.cutAuto 且高宽比超过 2.8）按高度等分切成几张，
         /// 存到临时目录 name.cut1.jpg、name.cut2.jpg…；不需切割时返回只含原图的列表
         /// </summary>
         public static List<string> CutImageAuto(string path)
@@ -429,8 +422,7 @@ namespace OcrCardAll.User
                         list.Add(path);
                         return list;
                     }
-                    // 透明处铺白，否则存成 JPG 后是黑底
-                    if (image.HasAlpha) { image.BackgroundColor = MagickColors.White; image.Alpha(AlphaOption.Remove); }
+                    FlattenOnWhite(image);
                     int count = (h + Data.cutAuto - 1) / Data.cutAuto;
                     int pieceH = (h + count - 1) / count;
                     string name = Path.GetFileNameWithoutExtension(path);
@@ -475,11 +467,7 @@ namespace OcrCardAll.User
                     for (int k = 0; k < frames.Count; k++)
                     {
                         string pageJpg = Path.Combine(Data.JmOcrFileLs(), name + ".tif" + (k + 1) + ".jpg");
-                        if (frames[k].HasAlpha)
-                        {
-                            frames[k].BackgroundColor = MagickColors.White;
-                            frames[k].Alpha(AlphaOption.Remove);
-                        }
+                        FlattenOnWhite(frames[k]);
                         frames[k].Quality = 95;
                         frames[k].Format = MagickFormat.Jpeg;
                         frames[k].Write(pageJpg);
@@ -554,8 +542,7 @@ namespace OcrCardAll.User
         }
 
         /// <summary>
-        /// 一页图片经 SetCutImageAuto（切长图、缩放、生成识别图、加入列表、检查）加入列表。
-        /// 页码按 1 起传入，切成多张时名为 name{页码+1}.pdf{n}.jpg，不会与整页的 name.pdf{页码}.jpg 重名
+        /// 一页图片经 SetCutImageAuto 加入列表，页码从 1 起
         /// </summary>
         private static void AddPage(ListView lv, ProgressBar pb, TextBlock countTxt, string srcPath, string pageJpg, string name, string fileEx, int k)
         {
@@ -569,7 +556,6 @@ namespace OcrCardAll.User
         private static List<string> PdfPages(string file, string outPath, Action<int, int> step)
         {
             List<string> pages = new List<string>();
-            CreateFolder(Path.GetDirectoryName(outPath));
             using (IDocReader doc = DocLib.Instance.GetDocReader(file, new PageDimensions(PdfScale)))
             {
                 int count = doc.GetPageCount();
@@ -584,7 +570,7 @@ namespace OcrCardAll.User
                         using (Bitmap argb = new Bitmap(w, h, PixelFormat.Format32bppArgb))
                         {
                             BitmapData data = argb.LockBits(new System.Drawing.Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                            Marshal.Copy(bgra, 0, data.Scan0, Math.Min(bgra.Length, data.Stride * h));
+                            Marshal.Copy(bgra, 0, data.Scan0, bgra.Length);
                             argb.UnlockBits(data);
                             // PDFium 未绘制处是透明的，铺白底再存 JPG
                             using (Bitmap white = new Bitmap(w, h, PixelFormat.Format24bppRgb))
@@ -631,7 +617,6 @@ namespace OcrCardAll.User
                     }
                 }
             }
-            CreateFolder(Path.GetDirectoryName(outPath));
             int textW = DocPageW - 2 * DocMargin;
             using (Font font = new Font("SimSun", 12f))
             using (System.Drawing.StringFormat sf = new System.Drawing.StringFormat(System.Drawing.StringFormatFlags.LineLimit))
@@ -645,20 +630,15 @@ namespace OcrCardAll.User
                     lineH = font.GetHeight(g);
                     // 按一行的宽度自动换行
                     System.Drawing.SizeF oneLine = new System.Drawing.SizeF(textW, lineH * 1.5f);
-                    foreach (string para in paras)
+                    foreach (string seg in paras.SelectMany(para => para.Replace("\t", "    ").Split('\n')))
                     {
-                        foreach (string seg in (para ?? "").Replace("\t", "    ").Split('\n'))
+                        string rest = seg.TrimEnd();
+                        do
                         {
-                            string rest = seg.TrimEnd('\r');
-                            if (rest.Trim().Length == 0) { lines.Add(""); continue; }
-                            while (rest.Length > 0)
-                            {
-                                g.MeasureString(rest, font, oneLine, sf, out int fit, out int filled);
-                                if (fit < 1) fit = 1;
-                                lines.Add(rest.Substring(0, fit).TrimEnd());
-                                rest = rest.Substring(fit);
-                            }
-                        }
+                            g.MeasureString(rest, font, oneLine, sf, out int charactersFitted, out int linesFilled);
+                            lines.Add(rest.Substring(0, charactersFitted).TrimEnd());
+                            rest = rest.Substring(charactersFitted);
+                        } while (rest.Length > 0);
                     }
                 }
                 int perPage = Math.Max(1, (int)((DocPageH - 2 * DocMargin) / lineH));
@@ -685,6 +665,16 @@ namespace OcrCardAll.User
                 }
             }
             return pages;
+        }
+
+        /// <summary>
+        /// 透明处铺白底，否则存成 JPG 后是黑底
+        /// </summary>
+        private static void FlattenOnWhite(IMagickImage<byte> image)
+        {
+            if (!image.HasAlpha) return;
+            image.BackgroundColor = MagickColors.White;
+            image.Alpha(AlphaOption.Remove);
         }
 
         private static void SaveJpg(Bitmap bitmap, string path)
