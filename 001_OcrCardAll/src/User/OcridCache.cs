@@ -20,17 +20,19 @@ namespace OcrCardAll.User
 
         public static void EnsureReady()
         {
-            // Only the first caller gets past here; later callers return at once, even while that
-            // first load is still running.
-            if (Interlocked.CompareExchange(ref _ready, 1, 0) != 0) return;
+            // The flag is set only once the load has finished, under the lock; until then lookups
+            // query the database and a second caller waits for the first load.
+            if (IsReady) return;
             try
             {
-                var all = SQLiteCalss.GetAllOcrids();
                 lock (_lock)
                 {
+                    if (IsReady) return;
+                    var all = SQLiteCalss.GetAllOcrids();
                     _set.Clear();
                     foreach (var s in all)
                         if (!string.IsNullOrEmpty(s)) _set.Add(s);
+                    Interlocked.Exchange(ref _ready, 1);
                 }
             }
             catch (Exception ex)
