@@ -38,8 +38,12 @@ namespace OcrCardAll.User {
       }
       EnsureReady();
       lock (_lock) {
-        // Only the in-memory entry is removed. The line in _index.txt is kept.
+        // The in-memory entry and its lines in _index.txt are both removed.
         _map.Remove(ocrid);
+        if (File.Exists(IndexFile)) {
+          File.WriteAllLines(IndexFile, Array.FindAll(File.ReadAllLines(IndexFile, Encoding.UTF8),
+            l => !l.StartsWith(ocrid + "\t", StringComparison.OrdinalIgnoreCase)), Encoding.UTF8);
+        }
       }
     }
 
@@ -90,10 +94,8 @@ namespace OcrCardAll.User {
                 continue;
               }
 
-              // 同文件名多次登记时以"最先出现那条"为准,保持确定性.
-              if (!_map.ContainsKey(name)) {
-                _map[name] = local;
-              }
+              // 同文件名多次登记时以"最后出现那条"为准,与 Mark 写内存时一致.
+              _map[name] = local;
             }
           }
         } catch (Exception ex) {
