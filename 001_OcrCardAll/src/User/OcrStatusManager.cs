@@ -209,8 +209,8 @@ namespace OcrCardAll.User
         {
             // Decoding twice lets a name that was URL-encoded once or twice arrive at the same
             // plain text before the path is split.
-            fileName = HttpUtility.UrlDecode(fileName, Encoding.UTF8);
-            fileName = HttpUtility.UrlDecode(fileName, Encoding.UTF8);
+            fileName = Uri.UnescapeDataString(fileName);
+            fileName = Uri.UnescapeDataString(fileName);
             string s;
             string p;
             string d = Path.GetDirectoryName(fileName);
@@ -222,7 +222,7 @@ namespace OcrCardAll.User
                 s= Path.GetFileName(fileName);
                 s = Path.GetFileNameWithoutExtension(s);
             }
-            else if (ext==".jpg" && !IsPath(d))
+            else if (string.Equals(ext, ".jpg", StringComparison.OrdinalIgnoreCase) && !IsPath(d))
             {
                 s = Path.GetFileNameWithoutExtension(fileName);
             }
@@ -233,8 +233,8 @@ namespace OcrCardAll.User
                 s=fileName;
             }
          
-            s = HttpUtility.UrlDecode(s, Encoding.UTF8);
-            s = HttpUtility.UrlDecode(s, Encoding.UTF8);
+            s = Uri.UnescapeDataString(s);
+            s = Uri.UnescapeDataString(s);
             // Stored keys are URL-encoded; this branch and the decode above keep one name from
             // being stored under two differently encoded keys.
             if (!IsPossiblyDoubleEncoded(s))
@@ -413,10 +413,10 @@ namespace OcrCardAll.User
             {
                 ExMsnStr(ex.ToString());
                 WriteLog(GetErrLog("", ex));
-
+                // Both keys stay present after an exception, as UpdateOcrStatus indexes both directly.
+                if (!existingStatus.ContainsKey("pathname")) existingStatus.Add("pathname", "");
+                if (!existingStatus.ContainsKey("getlastModified")) existingStatus.Add("getlastModified", "1900-01-01 01:01:01");
             }
-            // After an exception the dictionary may lack "pathname" or "getlastModified", and
-            // UpdateOcrStatus indexes both directly.
             return existingStatus;
 
 
