@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using ICSharpCode.SharpZipLib.Zip;
+using NPOI.XSSF.UserModel;
 using OcrCardAll.User;
 using Xunit;
 
 namespace OcrCardAll.Tests
 {
-    /// <summary>DLL check, error log, update check and formats menu (jobs J2, J3, J6, J8).</summary>
+    /// <summary>Config and face name, DLL check, error log, update check, formats menu and invoice Excel append (jobs J1, J2, J3, J6, J8, J33).</summary>
     public class StartupTests
     {
         public StartupTests() { TestEnv.Ensure(); }
@@ -61,6 +63,52 @@ namespace OcrCardAll.Tests
             Assert.True(MainClass.IsVersionValid(magick, "14.17.2"));
             Assert.False(MainClass.IsVersionValid(magick, "99.0.0"));
             Assert.False(MainClass.IsVersionValid("NoSuch.dll", "1.0"));
+        }
+
+        [Fact]
+        public void ConfigIsReadFromTheProgramFolderWhateverTheWorkingFolder()
+        {
+            string cwd = Directory.GetCurrentDirectory();
+            string other = Path.Combine(TestEnv.Root, "otherwd");
+            Directory.CreateDirectory(other);
+            File.WriteAllText(Path.Combine(other, "config_card.json"), "{\"servername\":\"other\",\"titleindex\":\"0\",\"sheetname\":\"other\"}");
+            try
+            {
+                Directory.SetCurrentDirectory(other);
+                Assert.Equal("ocrcardall", Data.ReadConfigjsonArr()["servername"]);
+            }
+            finally { Directory.SetCurrentDirectory(cwd); }
+        }
+
+        [Fact]
+        public void FaceNameKeepsShortNamesWhole()
+        {
+            // a two-character sheet name gives "ocr_发票face", 9 characters once the "_" is gone
+            Assert.Equal(Path.Combine(Data.MyDocPath(), "face", "ocr发票face.png"), Data.SetFaceName("ocr_发票face"));
+        }
+
+        [Fact]
+        public void InvoiceAppendedToAWorkbookSavedUncompressedIsWholeAfterwards()
+        {
+            // a workbook another program saved without compression, so the rewrite comes out shorter
+            string path = Path.Combine(TestEnv.Root, "invoice.xlsx");
+            var old = new XSSFWorkbook();
+            old.CreateSheet("发票信息").CreateRow(0).CreateCell(0).SetCellValue("发票号码");
+            old.CreateSheet("商品信息").CreateRow(0).CreateCell(0).SetCellValue("名称");
+            var ms = new MemoryStream();
+            old.Write(ms);
+            using (var zin = new ZipInputStream(new MemoryStream(ms.ToArray())))
+            using (var zout = new ZipOutputStream(File.Create(path)))
+            {
+                zout.SetLevel(0);
+                for (ZipEntry e; (e = zin.GetNextEntry()) != null;) { zout.PutNextEntry(new ZipEntry(e.Name)); zin.CopyTo(zout); }
+            }
+
+            NpoiClass.InBdFpData2ExcelV20(path, "{\"k\":{\"fpword\":{\"发票号码\":\"No1\"},\"goods\":[{\"名称\":\"笔\"}]}}", "k");
+
+            var wb = new XSSFWorkbook(path);
+            Assert.Equal("No1", wb.GetSheetAt(0).GetRow(1).GetCell(0).StringCellValue);
+            Assert.Equal("笔", wb.GetSheetAt(1).GetRow(1).GetCell(0).StringCellValue);
         }
 
         [Fact]

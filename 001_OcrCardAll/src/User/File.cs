@@ -112,10 +112,9 @@ namespace OcrCardAll.User
                 ieface = "ocr_" + sheetname + "face";
             }
             string UniqueNumber = Http2Web.RemoveAllChineseAndSymbol(ieface);
-            // This needs at least 10 characters left after RemoveAllChineseAndSymbol, otherwise
-            // Substring throws. Only the last 10 are kept, so two names that end the same share
-            // one png.
-            UniqueNumber = UniqueNumber.Substring(UniqueNumber.Length - 10) + ".png";
+            // Only the last 10 characters left after RemoveAllChineseAndSymbol are kept (all of
+            // them when fewer remain), so two names that end the same share one png.
+            UniqueNumber = UniqueNumber.Substring(Math.Max(0, UniqueNumber.Length - 10)) + ".png";
             string FacePng = Path.Combine(MyDocPath(), "face", UniqueNumber);
             return FacePng;
         }
@@ -748,16 +747,18 @@ namespace OcrCardAll.User
             // 定义要查询的属性名称列表
             string[] propertyNames = new string[] { "servername", "titleindex", "sheetname" };
             System.Collections.Generic.Dictionary<string, string> propertyValues = new System.Collections.Generic.Dictionary<string, string>();
-            // Without the startup config the updater is asked to fetch it and the process exits,
-            // so the return after Exit is never reached.
-            if (!File.Exists(Data.configname))
+            // The config beside the program's exe is read, whatever the working folder. Without
+            // it the updater is asked to fetch it and the process exits, so the return after Exit
+            // is never reached.
+            string configPath = Path.Combine(Path.GetDirectoryName(typeof(Data).Assembly.Location), Data.configname);
+            if (!File.Exists(configPath))
             {
                 MainClass.DownloadNewFile(Data.AutoUpdater, Data.configname, "true");
                 Environment.Exit(0);
                 return propertyValues;
             }
 
-            using (StreamReader file = File.OpenText(Data.configname))
+            using (StreamReader file = File.OpenText(configPath))
             using (JsonTextReader reader = new JsonTextReader(file))
             {
                 try

@@ -992,7 +992,7 @@ namespace OcrCardAll.User
 
             if (ver == "true")
             {
-                if (!File.Exists(Data.AutoUpdater))
+                if (!File.Exists(Path.Combine(Data.ExePath, Data.AutoUpdater)))
                 {
                     InfoMsn("缺少升级程序，请重新下载安装！");
                     OpenUrl(Data.dowmcounturl);
@@ -1033,7 +1033,7 @@ namespace OcrCardAll.User
             try
             {
                 // 构造更新程序路径
-                string updaterPath = Data.AutoUpdater;
+                string updaterPath = Path.Combine(Data.ExePath, Data.AutoUpdater);
                 // 构造当前可执行文件路径（包含文件名）
                 string currentExe = Path.Combine(Data.ExePath, Data.opnefileName);
                 // 更新基础URL
@@ -1176,9 +1176,8 @@ namespace OcrCardAll.User
             string ifo = "缺少" + NewFile + "，请重新下载安装";
             try
             {
-                // NewFile is checked relative to the current directory. An existing file means no
-                // prompt.
-                if (File.Exists(NewFile)) { return; }
+                // NewFile is checked in the program's folder. An existing file means no prompt.
+                if (File.Exists(Path.Combine(Data.ExePath, NewFile))) { return; }
                 Console.WriteLine("NewFile：" + NewFile);
                 var dr = ChoiceMsn(null, "Choice", ifo);
                 // Declining keeps the program running without the file, after a warning.

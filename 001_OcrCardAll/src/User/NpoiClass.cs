@@ -494,9 +494,8 @@ namespace OcrCardAll.User
                     InTitelsDataN(sheet1, cellarr, "goods", 0);
                 }
 
-                // OpenWrite does not truncate; if the new workbook is shorter than the old file,
-                // stale bytes remain at the end.
-                using (FileStream stream = File.OpenWrite(filename))
+                // FileMode.Create truncates the old file, so no stale bytes remain at the end.
+                using (FileStream stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
                 {
                     workbook.Write(stream);
                     //文件保存  
