@@ -123,7 +123,7 @@ namespace OcrCardAll.User
         {
             // This gives 13 characters: month, day, hour, minute and second (10 digits), then a
             // random number from 100 to 998.
-            string sj = DateTime.Now.ToString("MMddHHmmss") + new Random().Next(100, 999).ToString();
+            string sj = DateTime.Now.ToString("MMddHHmmss") + new Random(Guid.NewGuid().GetHashCode()).Next(100, 999).ToString();
             return sj;
         }
         public static int DataStingToint(string varue)
@@ -377,12 +377,11 @@ namespace OcrCardAll.User
                 }
                 // Image.FromFile keeps the file locked until Dispose, so the image has to be
                 // disposed before the delete below can succeed.
-                System.Drawing.Image image = System.Drawing.Image.FromFile(targetFacePng);
-
-                //创建测试文件成功，保存jpg格式头部
-                image.Save(targetFacePng + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
-                image.Dispose();
-                image = null;
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(targetFacePng))
+                {
+                    //创建测试文件成功，保存jpg格式头部
+                    image.Save(targetFacePng + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                }
 
                 //移除测试文件
                 if (File.Exists(targetFacePng))
@@ -791,6 +790,8 @@ namespace OcrCardAll.User
                 catch (Exception ex)
                 {
                     Console.WriteLine("ReadConfigjsonArr_ex:" + ex);
+                    // Keys not read are stored as null, as for a key missing from the file.
+                    foreach (string propertyName in propertyNames) { if (!propertyValues.ContainsKey(propertyName)) propertyValues[propertyName] = null; }
                     file.Close();
                     (reader as IDisposable).Dispose();
                     GC.Collect();
@@ -816,9 +817,10 @@ namespace OcrCardAll.User
         {
             if (IsPath(input))
             {
-                // This is Uri-normalized with trailing separators removed. For example, "D:\data\"
-                // becomes "D:\data".
-                return Path.GetFullPath(new Uri(input).LocalPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                // This is normalized with trailing separators removed, except on a drive root. For
+                // example, "D:\data\" becomes "D:\data" and "D:\" stays "D:\".
+                string full = Path.GetFullPath(input);
+                return full == Path.GetPathRoot(full) ? full : full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             }
             return input;
         }

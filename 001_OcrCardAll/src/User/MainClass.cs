@@ -908,13 +908,12 @@ namespace OcrCardAll.User
                 // The old file is deleted first, so the new content fully replaces it.
                 Pic.DeleteFile(sFileName);
                 //创建写入流
-                System.IO.FileStream fs = new System.IO.FileStream(sFileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
-                StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
-                //写入信息
-                sw.WriteLine(str);
-                //关闭写入流输出流
-                sw.Close();
-                fs.Close();
+                using (System.IO.FileStream fs = new System.IO.FileStream(sFileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
+                using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
+                {
+                    //写入信息
+                    sw.WriteLine(str);
+                }
             }
             catch (Exception ex) { WriteLog(GetErrLog(sFileName, ex)); }
         }
@@ -1408,6 +1407,7 @@ namespace OcrCardAll.User
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 InfoMsn("添加文件或图片失败，可能格式不支持");
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
@@ -1443,6 +1443,8 @@ namespace OcrCardAll.User
             {
                 ExMsnStr(ex.ToString());
                 WriteLog(GetErrLog(inputFilePath, ex));
+                // Nothing was written, so the source goes on unchanged.
+                return inputFilePath;
             }
             return outputFilePath;
         }

@@ -482,7 +482,7 @@ namespace OcrCardAll.User
                     sheet1 = workbook.GetSheetAt(1);
 
 
-                    InTitelsData1(sheet, cellarr, "fpword", bowid);
+                    InTitelsData1(sheet, cellarr, "fpword", bowid, workbook, extension);
                     InTitelsDataN(sheet1, cellarr, "goods", goodscolid);
                 }
                 else
@@ -490,7 +490,7 @@ namespace OcrCardAll.User
                     sheet = workbook.CreateSheet("发票信息");
                     sheet1 = workbook.CreateSheet("商品信息");
 
-                    InTitelsData1(sheet, cellarr, "fpword", 0);
+                    InTitelsData1(sheet, cellarr, "fpword", 0, workbook, extension);
                     InTitelsDataN(sheet1, cellarr, "goods", 0);
                 }
 
@@ -852,7 +852,9 @@ namespace OcrCardAll.User
 
                     foreach (var property in obj.Properties())
                     {
-                        sheet.SetColumnWidth(colid1, 2048);
+                        // The default width is set on the first record only, so widths set later
+                        // for picture columns stay.
+                        if (i == 0) sheet.SetColumnWidth(colid1, 2048);
                         string value = property.Value.ToString();
                         // A value under the image key that is not already base64 is loaded through
                         // PicBase64.
