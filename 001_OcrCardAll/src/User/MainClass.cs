@@ -908,13 +908,12 @@ namespace OcrCardAll.User
                 // The old file is deleted first, so the new content fully replaces it.
                 Pic.DeleteFile(sFileName);
                 //创建写入流
-                System.IO.FileStream fs = new System.IO.FileStream(sFileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
-                StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
-                //写入信息
-                sw.WriteLine(str);
-                //关闭写入流输出流
-                sw.Close();
-                fs.Close();
+                using (System.IO.FileStream fs = new System.IO.FileStream(sFileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
+                using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
+                {
+                    //写入信息
+                    sw.WriteLine(str);
+                }
             }
             catch (Exception ex) { WriteLog(GetErrLog(sFileName, ex)); }
         }
@@ -992,7 +991,7 @@ namespace OcrCardAll.User
 
             if (ver == "true")
             {
-                if (!File.Exists(Data.AutoUpdater))
+                if (!File.Exists(Path.Combine(Data.ExePath, Data.AutoUpdater)))
                 {
                     InfoMsn("缺少升级程序，请重新下载安装！");
                     OpenUrl(Data.dowmcounturl);
@@ -1033,7 +1032,7 @@ namespace OcrCardAll.User
             try
             {
                 // 构造更新程序路径
-                string updaterPath = Data.AutoUpdater;
+                string updaterPath = Path.Combine(Data.ExePath, Data.AutoUpdater);
                 // 构造当前可执行文件路径（包含文件名）
                 string currentExe = Path.Combine(Data.ExePath, Data.opnefileName);
                 // 更新基础URL
@@ -1176,9 +1175,8 @@ namespace OcrCardAll.User
             string ifo = "缺少" + NewFile + "，请重新下载安装";
             try
             {
-                // NewFile is checked relative to the current directory. An existing file means no
-                // prompt.
-                if (File.Exists(NewFile)) { return; }
+                // NewFile is checked in the program's folder. An existing file means no prompt.
+                if (File.Exists(Path.Combine(Data.ExePath, NewFile))) { return; }
                 Console.WriteLine("NewFile：" + NewFile);
                 var dr = ChoiceMsn(null, "Choice", ifo);
                 // Declining keeps the program running without the file, after a warning.
@@ -1409,6 +1407,7 @@ namespace OcrCardAll.User
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 InfoMsn("添加文件或图片失败，可能格式不支持");
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
@@ -1444,6 +1443,8 @@ namespace OcrCardAll.User
             {
                 ExMsnStr(ex.ToString());
                 WriteLog(GetErrLog(inputFilePath, ex));
+                // Nothing was written, so the source goes on unchanged.
+                return inputFilePath;
             }
             return outputFilePath;
         }
