@@ -27,7 +27,7 @@ namespace OcrCardAll.Tests
             Server = new OcrServer(baseUrl, users, Path.Combine(Root, "service"));
             Server.Start();
             Environment.SetEnvironmentVariable("OCRCARDALL_SERVICE", baseUrl);
-            // the program reads config_card.json from its working folder
+            // the tests run in the program's folder, as the program starts from there
             Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(TestEnv).Assembly.Location));
         }
 
