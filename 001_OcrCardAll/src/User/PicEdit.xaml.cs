@@ -288,6 +288,8 @@ namespace OcrCardAll.User
             {
                 if (isMouseDown && iHx)
                 {
+                    // The previous move's line is replaced, so only the latest segment stays.
+                    if (line != null) answerCard.Children.Remove(line);
                     line = new Line();
                     line.X1 = startPoint.X;
                     line.Y1 = startPoint.Y;
@@ -346,6 +348,8 @@ namespace OcrCardAll.User
             {
                 if (isMouseDown && iSx)
                 {
+                    // The previous move's line is replaced, so only the latest segment stays.
+                    if (line != null) answerCard.Children.Remove(line);
                     line = new Line();
                     line.X1 = startPoint.X;
                     line.Y1 = startPoint.Y;
@@ -431,7 +435,8 @@ namespace OcrCardAll.User
                     bt.Save(newpicpath);
                     img.Source = Pic.GetImage(newpicpath);
                     // Graphics is made again for bt, matching Redo_Click, where bt may have been
-                    // replaced.
+                    // replaced; the old one is disposed first.
+                    g.Dispose();
                     g = Graphics.FromImage(bt);
                     GC.Collect();
                 }
@@ -490,6 +495,8 @@ namespace OcrCardAll.User
                     // replaces it.
                     Bitmap newbt1 = new Bitmap(bt);
                     now.Push(newbt1);
+                    g.Dispose();
+                    bt.Dispose();
                     bt = history.Pop();
                     bt.Save(newpicpath);
                     img.Source = Pic.GetImage(newpicpath);
@@ -803,7 +810,11 @@ namespace OcrCardAll.User
                 CangridWH = CangridWH - 100;
                 var mssbool = Pic.MssMaxWh(newpicpath, 600, false, true);
                 if (mssbool == false) { return; }
-                Pic.GetSmallsx(picpath, GetTtimes(picpath), newpicpath);
+                // The zoom becomes the factor that fits the longest side to the lowered size (never
+                // above 1), so the preview shrinks and saving, cutting and turning use that zoom.
+                percendec = Pic.Times(picpath, CangridWH, true);
+                DecimaltoText(percendec);
+                Pic.GetSmallsx(picpath, percendec, newpicpath);
                 SetGridWH(newpicpath);
                 imgjpg.Source = Pic.GetImage(newpicpath);
                 GC.SuppressFinalize(imgjpg.Source);
