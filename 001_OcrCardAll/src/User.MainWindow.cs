@@ -1405,7 +1405,7 @@ namespace OcrCardAll
                 SetIsEnabled(false, false, true);
                 OcrDj();
             }
-            catch (System.Net.WebException ex)
+            catch (Exception ex)
             {
                 MainClass.ExMsnStr(ex.ToString());
                 MainClass.WriteLog(MainClass.GetErrLog("", ex));
@@ -1522,8 +1522,8 @@ namespace OcrCardAll
                         {
                             // The list item is matched against the database Id by Pid before its
                             // progress is set to 100, so a row the user reordered or replaced is
-                            // not marked by mistake.
-                            if (item.Pid == pid)
+                            // not marked by mistake. A failed upload is not marked.
+                            if (httpCode == "" && item.Pid == pid)
                             {
                                 item.Value = 100;
                             }
@@ -1543,7 +1543,7 @@ namespace OcrCardAll
                         SQLiteCalss.UpdateFieldByCondition("ocrjpgPath", fileUk, "OssJpgName", ossJpgName);
                         SQLiteCalss.UpdateFieldByCondition("ocrjpgPath", fileUk, "OssUploaded", "1");//表示已经上传
                     }
-                    ossFilenameList.Add(ossJpgName);
+                    if (httpCode == "") ossFilenameList.Add(ossJpgName);
                     MainClass.UpListJOssjpg(lvMain, ossJpgName, fileUk);
                     // Records how far the upload loop got. After the last item it equals
                     // lvminCount, and the completion block below keys on exactly that equality.
@@ -1556,8 +1556,8 @@ namespace OcrCardAll
                 });
                 bool ocrState = false;
                 // PostStartocr receives the upload names in list order. Rows that reused an
-                // earlier upload contribute their stored name, so the list always has one entry
-                // per row.
+                // earlier upload contribute their stored name; a row whose upload failed is left
+                // out.
                 ocrState = Http2Web.PostStartocr(ossFilenameList, lvMain, ocrCardlistView, datatj, pb);
 
                 // The cached file-name list is stored as well, even though this method never fills
@@ -1589,15 +1589,15 @@ namespace OcrCardAll
             {
                 Console.Error.WriteLine("ocrall:" + ex.ToString());
                 MainClass.WriteLog(MainClass.GetErrLog("", ex));
-                // On any failure the same end-of-run state is restored as on success:
-                // startPosition 0, isOcrAllOk true, buttons re-enabled and page 1 reloaded.
-                // Otherwise the window would stay locked.
+                // On any failure the end-of-run state is restored as on success: startPosition
+                // 0, buttons re-enabled and page 1 reloaded, otherwise the window would stay
+                // locked. isOcrAllOk is false, so no result panel is shown.
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     Twinkle.FlashWindow(this, 5, 500);
                     startPosition = 0;
                     ocrdj.Content = "一键识别";
-                    isOcrAllOk = true;
+                    isOcrAllOk = false;
                     SetIsEnabled(true, false, true);
                     // 异常时也刷新
                     _pageIndex = 1;
@@ -1605,8 +1605,7 @@ namespace OcrCardAll
                 }));
             }
             Cache.UpdateContent("OcrOkCount", OcrOkCount.ToString());
-            // isOcrAllOk is static and is never set back to false in this class. Once one run has
-            // finished, later calls also return true.
+            // isOcrAllOk is static: true after a run that finished, false after one that failed.
             return isOcrAllOk;
         }
 
@@ -1672,6 +1671,7 @@ namespace OcrCardAll
         /// </summary>
         private async void BtnResetDatabase_Click(object sender, RoutedEventArgs e)
         {
+            if (IsStopOcr()) return;
             // The user must pass the export check before the destructive confirmation is shown.
             bool canProceed = await MainClass.EnsureExportedBeforeClear(pb, ocrCardlistView);//清空之前判断导出
             if (!canProceed) return;
