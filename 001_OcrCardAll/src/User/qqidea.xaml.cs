@@ -50,7 +50,7 @@ namespace OcrCardAll.User
                     IntPtr unsecurePassword = System.Runtime.InteropServices.Marshal.SecureStringToBSTR(userPasstxt.SecurePassword);
                     string passwordString = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(unsecurePassword);
 
-                    String gourl = "&userid=" + userNametxt.Text + "&pwd=" + passwordString;
+                    String gourl = "&userid=" + Uri.EscapeDataString(userNametxt.Text) + "&pwd=" + Uri.EscapeDataString(passwordString);
                     if (passwordString == "" || userNametxt.Text == "")
                     {
                         MainClass.InfoMsn("用户名或密码不能为空！"); return;
@@ -377,6 +377,8 @@ namespace OcrCardAll.User
             _isRunning = false;
             if (_pipeThread != null && _pipeThread.IsAlive)
             {
+                // WaitForConnection returns only on a connection; closing the pipe ends the wait.
+                _pipeServer?.Dispose();
                 _pipeThread.Join();
             }
         }
@@ -415,12 +417,12 @@ namespace OcrCardAll.User
                     }
                     catch (IOException ex)
                     {
-                        LoginErrIsSp1(iswin7sp1);
+                        if (_isRunning) LoginErrIsSp1(iswin7sp1);
                         MainClass.WriteLog(MainClass.GetErrLog("", ex));
                     }
                     catch (Exception ex)
                     {
-                        LoginErrIsSp1(iswin7sp1);
+                        if (_isRunning) LoginErrIsSp1(iswin7sp1);
                         MainClass.WriteLog(MainClass.GetErrLog("", ex));
                     }
                     finally
@@ -563,7 +565,9 @@ namespace OcrCardAll.User
                     index++;
                     continue;
                 }
+                int before = index;
                 list.Add(ParseValue(json, ref index));
+                if (index == before) break; // 无法解析的元素不前进，停止以免死循环
             }
 
             // 全部是对象时返回对象列表
