@@ -45,7 +45,9 @@ namespace OcrCardAll
                 result = GetCookie.HttpReturn(caidanurl, "");
                 Cache.UpdateContent("caiduanjson", result);
             }
-            CaiDuan caiduan = JsonConvert.DeserializeObject<CaiDuan>(result);
+            // A failed request leaves the result empty, which gives no menu; the boxes then stay
+            // empty.
+            CaiDuan caiduan = JsonConvert.DeserializeObject<CaiDuan>(result) ?? new CaiDuan();
             List<Item> formatArr = new List<Item>();
             // With a null box, the call only fills the cache.
             if (format != null)

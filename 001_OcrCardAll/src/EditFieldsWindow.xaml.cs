@@ -337,7 +337,8 @@ namespace OcrCardAll
                 // 用 UTF-8 编码读取文件内容
                 string fileContent = File.ReadAllText(Data.Jiegou_FilePath, Encoding.UTF8);
 
-                // 删除原来的文本文件
+                // 先写入数据库（保存为当前配置），再删除原来的文本文件
+                SQLiteCalss.SaveFieldConfig("默认", fileContent);
                 Pic.DeleteFile(Data.Jiegou_FilePath);
 
                 return fileContent; // 正常返回内容
