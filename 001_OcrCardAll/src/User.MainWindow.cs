@@ -1476,6 +1476,7 @@ namespace OcrCardAll
             // The rank read here is not used by the upload loop.
             int rank = Data.Rank();
             int OcrOkCount = 0;
+            isOcrAllOk = false;
             try
             {
                 int lvminCount = lvMain.Items.Count;
@@ -1568,13 +1569,13 @@ namespace OcrCardAll
                 {
                     countdownTextBlock.Visibility = Visibility.Hidden;
                     // Only a full pass over the list counts as finished. Finishing resets
-                    // startPosition to 0, marks isOcrAllOk, re-enables the UI and jumps the
-                    // results table back to page 1.
+                    // startPosition to 0, sets isOcrAllOk to whether the service took the batch,
+                    // re-enables the UI and jumps the results table back to page 1.
                     if (startPosition == lvminCount)
                     {
                           Twinkle.FlashWindow(this, 5, 500);
                           startPosition = 0;
-                          isOcrAllOk = true;
+                          isOcrAllOk = ocrState;
                           ocrdj.Content = "一键识别";
                           SetIsEnabled(true, false, true);
 
@@ -1605,7 +1606,7 @@ namespace OcrCardAll
                 }));
             }
             Cache.UpdateContent("OcrOkCount", OcrOkCount.ToString());
-            // isOcrAllOk is static: true after a run that finished, false after one that failed.
+            // isOcrAllOk is false at each start; true only after a full pass the service took.
             return isOcrAllOk;
         }
 
