@@ -94,7 +94,7 @@ namespace OcrCardAll.User
                 if (face != "" && imgname!="") NpoiClass.Base64SaveFile(face, imgname);
                 userifo = new string[] { name, money, rankinfo, rank, email, logintime, ieface, istr,phone };
             }
-            catch (WebException hEx) { MainClass.WriteLog(MainClass.GetErrLog(ifourl, hEx)); }
+            catch (Exception hEx) { MainClass.WriteLog(MainClass.GetErrLog(ifourl, hEx)); }
             return userifo;
 
         }
@@ -198,14 +198,16 @@ namespace OcrCardAll.User
                 request.Method = "HEAD"; // 使用 HEAD 请求，减少流量
                 request.Timeout = 5000; // 设置超时时间 5 秒
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                if (response.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    return true; // URL 正常
-                }
-                else
-                {
-                    return false;
+                    if (response.StatusCode == HttpStatusCode.OK)
+                    {
+                        return true; // URL 正常
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception )
