@@ -39,6 +39,7 @@ namespace OcrCardAll.User
 
             // 分割路径获取最后一级元素
             int pos = path.LastIndexOf('\\');
+            if (pos < 0) return string.Empty;
             string path1 = path.Substring(0, pos);
 
             int pos1 = path1.LastIndexOf('\\');
@@ -93,6 +94,7 @@ namespace OcrCardAll.User
                 request_stream.Write(request_data, 0, request_data.Length);
 
                 request_stream.Close();
+                request.GetResponse().Close();
             }
             catch (WebException ex)
             {
@@ -208,6 +210,10 @@ namespace OcrCardAll.User
             catch (Exception ex)
             {
                 MainClass.WriteLog(MainClass.GetErrLog(imagepath, ex));
+            }
+            finally
+            {
+                files?.Close();
             }
             return imgbyte;
         }
@@ -488,6 +494,11 @@ namespace OcrCardAll.User
                 MainClass.ExMsnStr(ex.ToString());
                 MainClass.WriteLog(MainClass.GetErrLog("", ex));
             }
+            finally
+            {
+                br?.Close();
+                files?.Close();
+            }
             return Base64Str;
         }
 
@@ -618,7 +629,7 @@ namespace OcrCardAll.User
             {
                 JavaScriptSerializer jss = new JavaScriptSerializer();
                 ds = (Dictionary<string, object>)jss.DeserializeObject(JsonData);
-                if (ds[str].ToString().Length < 1)
+                if (ds[str] == null || ds[str].ToString().Length < 1)
                 {
                     return "";
                 }
@@ -802,19 +813,22 @@ namespace OcrCardAll.User
                 try
                 {
                     
-                    HttpWebResponse response = (request.GetResponse() as HttpWebResponse);
-                    //获取请求的ID
-                    if (response != null)
+                    using (HttpWebResponse response = (request.GetResponse() as HttpWebResponse))
                     {
-                        string id = response.Headers.GetValues("x-oss-request-id")[0];
-                    }
-                    else
-                    {
-                        MainClass.WriteLog("Response is null.");
+                        //获取请求的ID
+                        if (response != null)
+                        {
+                            string id = response.Headers.GetValues("x-oss-request-id")[0];
+                        }
+                        else
+                        {
+                            MainClass.WriteLog("Response is null.");
+                        }
                     }
                 }
                 catch (WebException ex)
                 {
+                    error = ex.Status.ToString();
                     MainClass.WriteLog(MainClass.GetErrLog(imagepath + " | imagename： |" + imagename, ex));
                     MainClass.InfoMsn("异常提示: " + ex.Message);
                 }
@@ -1015,7 +1029,7 @@ namespace OcrCardAll.User
                     MainClass.WriteLog("oss访问失败，状态码：" + statusCode);
                 }
             }
-            catch (HttpRequestException webEx)
+            catch (Exception webEx) when (webEx is HttpRequestException || webEx is System.Threading.Tasks.TaskCanceledException)
             {
                 MainClass.InfoMsn("oss连接异常，请尝试切换4G网络或联系网管");
 
