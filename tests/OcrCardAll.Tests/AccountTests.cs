@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Threading.Tasks;
 using OcrCardAll.User;
 using OcrService;
 using Xunit;
@@ -72,6 +75,38 @@ namespace OcrCardAll.Tests
 
             Assert.NotNull(info);
             Assert.True(Data.DataStingToint(info[3]) < 8); // the start-up check then clears the session
+        }
+
+        [Theory]
+        [InlineData("a/zxkf.html?")]              // a web page, not JSON
+        [InlineData("user/PcApp/userifo.php?")]   // JSON without the user keys
+        public void UnexpectedUserInfoAnswerMeansNoUserInfo(string answeredBy)
+        {
+            string site = Data.siteurl;
+            Data.siteurl = site + answeredBy;
+            try { Assert.Null(GetCookie.UserIfoArray("DedeUserID=1001;DedeUserID__ckMd5=00000000000000000000000000000000")); }
+            finally { Data.siteurl = site; }
+        }
+
+        [Fact]
+        public async Task UploadsGiveTheirConnectionBack()
+        {
+            Login("vip", "secret");
+            var point = ServicePointManager.FindServicePoint(new Uri(Data.ossurl));
+            int limit = point.ConnectionLimit;
+            point.ConnectionLimit = 1; // an upload that keeps its connection stalls the next request
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    string jpg = Path.Combine(TestEnv.Root, "upload" + i + ".jpg"), name = Http2Web.SetJpgName("idcardfront", 60 + i) + ".jpg";
+                    File.WriteAllBytes(jpg, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
+                    var upload = Task.Run(() => Http2Web.HttpRequest_Alioss(jpg, name));
+                    Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(20000)));
+                    Assert.Equal("", await upload);
+                }
+            }
+            finally { point.ConnectionLimit = limit; }
         }
 
         [Fact]
