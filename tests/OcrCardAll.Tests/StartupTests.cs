@@ -25,7 +25,7 @@ namespace OcrCardAll.Tests
             Assert.Contains("---" + line, text);
             Assert.DoesNotContain("second line", text);
 
-            // the report is posted without reading the answer, so the stand-in may get it a little later
+            // the stand-in may record the report a little after it answers
             Func<System.Collections.Generic.Dictionary<string, string>, bool> ours = d => d.ContainsKey("v") && d["v"].Contains(line);
             for (int i = 0; i < 50 && !TestEnv.Server.ErrLogs.Any(ours); i++) Thread.Sleep(100);
             var sent = TestEnv.Server.ErrLogs.Single(ours);
