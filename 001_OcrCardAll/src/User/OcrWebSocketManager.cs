@@ -311,11 +311,9 @@ namespace OcrCardAll.User
                 }
                 catch (Exception ex)
                 {
-                    // Cancellation-type exceptions and stop end the loop; anything else is counted
-                    // and retried.
-                    if (ex is OperationCanceledException || ex is AggregateException
-                        || ex is TaskCanceledException || token.IsCancellationRequested
-                        || _isStopped)
+                    // Only a stop or the loop's own cancelled token ends the loop; anything else,
+                    // the connect timeout's cancellation included, is counted and retried.
+                    if (token.IsCancellationRequested || _isStopped)
                     {
                         break;
                     }
@@ -363,8 +361,8 @@ namespace OcrCardAll.User
                 using (var connectCts = CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
                     // A 10s timeout joined with the loop token; a timeout surfaces as an
-                    // OperationCanceledException, which ConnectLoopAsync treats as a stop and
-                    // breaks.
+                    // OperationCanceledException, which ConnectLoopAsync counts as a failure and
+                    // retries.
                     connectCts.CancelAfter(10000);
                     await ws.ConnectAsync(new Uri(_serverUrl), connectCts.Token).ConfigureAwait(false);
                 }
@@ -377,6 +375,8 @@ namespace OcrCardAll.User
                 await RebindAllAsync(ws, token).ConfigureAwait(false);
 
                 var buffer = new byte[8192];
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+                var decoder = Encoding.UTF8.GetDecoder();
                 var sb = new StringBuilder();
                 while (ws.State == WebSocketState.Open && !_isStopped)
                 {
@@ -400,9 +400,9 @@ namespace OcrCardAll.User
                                 return;
                             }
 
-                            // Decodes each fragment separately, so a multi-byte UTF-8 character
-                            // split across the 8192-byte buffer boundary is garbled.
-                            sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                            // One decoder for the whole message keeps the bytes of a UTF-8
+                            // character split across the 8192-byte buffer until the rest arrives.
+                            sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                         }
                         while (!result.EndOfMessage);
                     }
