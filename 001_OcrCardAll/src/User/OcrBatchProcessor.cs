@@ -250,7 +250,6 @@ namespace OcrCardAll.User
                     return;
 
                 // 真正的终止推送
-                pushReceived = true;
                 // A push that reports success with no file url still counts as a success here, but
                 // nothing is downloaded for it.
                 pushSuccess = (status == "completed");
@@ -262,10 +261,10 @@ namespace OcrCardAll.User
                 {
                     try
                     {
-                        // The download and import happen inside the handler before the signal is
-                        // set, so the result is imported by the time the wait loop reports
-                        // success.
-                        ProcessOcrResult(fileUrl, taskId, ossurl, lvMain, ocrCardlistView, datatj);
+                        // The download and import happen inside the handler before pushReceived
+                        // and the signal are set, so the result is imported by the time the wait
+                        // loop reports success; a result file that can't be had is a failure.
+                        pushSuccess = ProcessOcrResult(fileUrl, taskId, ossurl, lvMain, ocrCardlistView, datatj);
                     }
                     catch (Exception ex)
                     {
@@ -274,6 +273,7 @@ namespace OcrCardAll.User
                 }
 
                 // The signal is raised only for final statuses.
+                pushReceived = true;
                 pushSignal.Set();
             };
 
@@ -579,6 +579,12 @@ namespace OcrCardAll.User
 
                 if (success)
                 {
+                    GetCookie.ApiThrottle.Wait();
+                    string contentjson = DownloadAndReadJson(fileUrl);
+                    // A result file that can't be downloaded leaves the task not done: null, so the
+                    // caller polls again.
+                    if (string.IsNullOrEmpty(contentjson)) return null;
+
                     // These fields are set directly on the calling thread, not through the
                     // dispatcher.
                     matchedItem.Ocrzt = "完成";
@@ -586,8 +592,6 @@ namespace OcrCardAll.User
 
                     if (!string.IsNullOrEmpty(fileUrl))
                     {
-                        GetCookie.ApiThrottle.Wait();
-                        string contentjson = DownloadAndReadJson(fileUrl);
                         try
                         {
                             string ocrid = taskId.ToString();
@@ -819,9 +823,10 @@ namespace OcrCardAll.User
 
         /// <summary>
         /// Handles a successful pushed result. It downloads, caches and indexes the result, then
-        /// imports it on the UI thread. All failures are only logged.
+        /// imports it on the UI thread. Failures are logged and give false: no result file, or an
+        /// error before the import ran.
         /// </summary>
-        private static void ProcessOcrResult(
+        private static bool ProcessOcrResult(
             string fileUrl,
             int taskId,
             string ossurl,
@@ -837,7 +842,7 @@ namespace OcrCardAll.User
                 if (string.IsNullOrEmpty(contentjson))
                 {
                     MainClass.WriteLog("[PollTask] 下载 json 失败 taskId=" + taskId);
-                    return;
+                    return false;
                 }
 
                 string ocrid = taskId.ToString();
@@ -912,10 +917,12 @@ namespace OcrCardAll.User
                         }
                     }
                 });
+                return true;
             }
             catch (Exception ex)
             {
                 MainClass.WriteLog(MainClass.GetErrLog("ProcessOcrResult 异常 taskId=" + taskId, ex));
+                return false;
             }
         }
     }
