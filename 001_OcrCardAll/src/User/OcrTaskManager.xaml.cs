@@ -797,9 +797,9 @@ namespace OcrCardAll.User
 
         /// <summary>
         /// Full index sync that leaves locally cached files alone. Cached ocrids are skipped
-        /// outright. Known rows only get their status refreshed.
+        /// outright. Known rows only get their status refreshed. False when a page fetch failed.
         /// </summary>
-        private void SyncAllIndexOnly(Action<int, int> onProgress = null)
+        private bool SyncAllIndexOnly(Action<int, int> onProgress = null)
         {
             int page = 1;
             int totalPage = 1, totalCount = 0;
@@ -823,7 +823,8 @@ namespace OcrCardAll.User
             {
                 List<RemoteTaskEntry> tasks;
                 bool ok = FetchAllTasksPageSync(page, FIRST_SYNC_PAGE_SIZE, out tasks, out totalPage, out totalCount);
-                if (!ok || tasks == null || tasks.Count == 0)
+                if (!ok) return false;
+                if (tasks == null || tasks.Count == 0)
                 {
                     break;
                 }
@@ -928,6 +929,7 @@ namespace OcrCardAll.User
             // The final call passes processed twice, so the bar ends at 100% even when the server
             // count differs.
             onProgress?.Invoke(processed, processed);
+            return true;
         }
 
         /// <summary>
@@ -1893,7 +1895,8 @@ namespace OcrCardAll.User
 
         /// <summary>
         /// Download then import for one task, with the continuation run on the UI thread. When the
-        /// task has no Url, the server is asked for one.
+        /// task has no http(s) Url (a local load puts the local path there), the server is asked
+        /// for one.
         /// </summary>
         private void DoDownloadThenImport(OcrTaskItem task, Button btn)
         {
@@ -1908,7 +1911,7 @@ namespace OcrCardAll.User
             {
                 string fileUrl = task.Url;
 
-                if (string.IsNullOrEmpty(fileUrl))
+                if (string.IsNullOrEmpty(fileUrl) || !fileUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                 {
                     fileUrl = FetchRemoteFileUrl(task.Id);
                 }
@@ -2100,10 +2103,11 @@ namespace OcrCardAll.User
                 }
 
                 string localPath = "";
+                ossjpgurl = null;
                 foreach (var item in xlsArr.Cast<JObject>())
                 {
-                    // ossjpgurl is static. An item with no "ossurl" keeps the value from the
-                    // previous item or an earlier call.
+                    // ossjpgurl is static but cleared for each result object. An item with no
+                    // "ossurl" keeps the value from the previous item of the same object.
                     if (item["ossurl"] != null) ossjpgurl = item["ossurl"]?.ToString();
 
                     if (!string.IsNullOrEmpty(ossjpgurl))
@@ -3351,6 +3355,7 @@ namespace OcrCardAll.User
                     {
                         GetCookie.ApiThrottle.Backoff(15);
                     }
+                    webEx.Response?.Close();
                     MainClass.ExMsnStr(webEx.ToString());
                     MainClass.WriteLog(MainClass.GetErrLog(webEx.Status.ToString(), webEx));
                     onError?.Invoke(webEx.Message);
@@ -3393,6 +3398,7 @@ namespace OcrCardAll.User
                 {
                     OcrCardAll.User.GetCookie.ApiThrottle.Backoff(15);
                 }
+                wex.Response?.Close();
                 System.Diagnostics.Debug.WriteLine("HttpGetSync 失败: " + wex.Message);
                 return null;
             }
@@ -3753,11 +3759,12 @@ namespace OcrCardAll.User
 
             var allLocal = SQLiteCalss.GetAllLocalOcrIndex();
             bool localEmpty = allLocal == null || allLocal.Count == 0;
+            bool synced = true;
 
             if (formatChanged || localEmpty)
             {
                 onProgress?.Invoke(0, maxResult.Total > 0 ? (int)maxResult.Total : 0, "正在全量同步...");
-                SyncAllIndexOnly((cur, total) =>
+                synced = SyncAllIndexOnly((cur, total) =>
                 {
                     onProgress?.Invoke(cur, total, "全量同步");
                 });
@@ -3765,7 +3772,7 @@ namespace OcrCardAll.User
             else if (hasIncrement)
             {
                 onProgress?.Invoke(0, 0, "正在增量同步...");
-                SyncIncremental(localMaxId, maxResult.MaxId, (cur, total) =>
+                synced = SyncIncremental(localMaxId, maxResult.MaxId, (cur, total) =>
                 {
                     onProgress?.Invoke(cur, total, "增量同步");
                 });
@@ -3776,8 +3783,9 @@ namespace OcrCardAll.User
                 onProgress?.Invoke(cur, total, "同步非成功任务");
             });
 
-            // Saved last, so a sync that throws leaves the old marker and the next start retries
-            // the same range.
+            // Saved last and only after every page came, so a sync that throws or misses a page
+            // leaves the old marker and the next start retries the same range.
+            if (!synced) return;
             OcrCardAll.Properties.Settings.Default.LastMaxOcrid = maxResult.MaxId;
             OcrCardAll.Properties.Settings.Default.LastMaxOcridFormat = currentFormat;
             OcrCardAll.Properties.Settings.Default.Save();
@@ -3818,9 +3826,9 @@ namespace OcrCardAll.User
 
         /// <summary>
         /// Fetches only tasks above localMaxId (sent as "minid") and upserts them. remoteMaxId is
-        /// not used to stop the paging.
+        /// not used to stop the paging. False when a page fetch failed.
         /// </summary>
-        private void SyncIncremental(long localMaxId, long remoteMaxId, Action<int, int> onProgress = null)
+        private bool SyncIncremental(long localMaxId, long remoteMaxId, Action<int, int> onProgress = null)
         {
             int page = 1;
             int totalPage = 1, totalCount = 0;
@@ -3840,7 +3848,8 @@ namespace OcrCardAll.User
             {
                 List<RemoteTaskEntry> tasks;
                 bool ok = FetchAllTasksPageSync(page, FIRST_SYNC_PAGE_SIZE, out tasks, out totalPage, out totalCount, minId: localMaxId);
-                if (!ok || tasks == null || tasks.Count == 0) break;
+                if (!ok) return false;
+                if (tasks == null || tasks.Count == 0) break;
 
                 lastReport = DateTime.MinValue;
                 fireProgress();
@@ -3905,6 +3914,7 @@ namespace OcrCardAll.User
             }
 
             onProgress?.Invoke(processed, processed);
+            return true;
         }
 
         /// <summary>
