@@ -6,12 +6,11 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OcrCardAll.User;
+using OcrService;
 using Xunit;
 
 namespace OcrCardAll.Tests
@@ -170,37 +169,24 @@ namespace OcrCardAll.Tests
             // the first Chinese character starts on the last byte of the 8192-byte receive buffer
             string head = "{\"type\":\"ocr_done\",\"ocrid\":\"7\",\"errorinfo\":\"";
             string text = new string('x', 8191 - head.Length) + string.Concat(Enumerable.Repeat("张三", 100));
-            byte[] payload = Encoding.UTF8.GetBytes(head + text + "\"}");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
+            // the stand-in's WebSocket pushes this message as soon as the manager binds task 7
+            var server = new OcrWebSocket(IPAddress.Loopback, 0, ocrid => JObject.Parse(head + text + "\"}"));
+            server.Start();
             var ws = (OcrWebSocketManager)Activator.CreateInstance(typeof(OcrWebSocketManager), true);
             var pushes = new BlockingCollection<JObject>();
             ws.OnOcrDone += (ocrid, msg) => pushes.Add(msg);
             try
             {
-                ws.Start("ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
-                using (TcpClient client = listener.AcceptTcpClient())
-                {
-                    // the handshake answer and the push as one unmasked text frame
-                    var stream = client.GetStream();
-                    var reader = new StreamReader(stream, Encoding.ASCII);
-                    string line, key = null;
-                    while ((line = reader.ReadLine()) != "")
-                        if (line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase)) key = line.Substring(18).Trim();
-                    string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-                    var frame = new List<byte>(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n"));
-                    frame.AddRange(new byte[] { 0x81, 126, (byte)(payload.Length >> 8), (byte)payload.Length });
-                    frame.AddRange(payload);
-                    stream.Write(frame.ToArray(), 0, frame.Count);
-                    JObject done;
-                    Assert.True(pushes.TryTake(out done, 10000), "no ocr_done push");
-                    Assert.Equal(text, (string)done["errorinfo"]);
-                }
+                ws.Start("ws://127.0.0.1:" + server.Port);
+                ws.Bind("7");
+                JObject done;
+                Assert.True(pushes.TryTake(out done, 10000), "no ocr_done push");
+                Assert.Equal(text, (string)done["errorinfo"]);
             }
             finally
             {
                 ws.Stop();
-                listener.Stop();
+                server.Dispose();
             }
         }
 
