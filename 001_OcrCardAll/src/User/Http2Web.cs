@@ -205,7 +205,6 @@ namespace OcrCardAll.User
                 files = new FileStream(imagepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); //可以是其他重载方法   
                 imgbyte = new byte[files.Length];
                 files.Read(imgbyte, 0, imgbyte.Length);
-                files.Close();
             }
             catch (Exception ex)
             {
@@ -483,11 +482,6 @@ namespace OcrCardAll.User
                 filesByte = br.ReadBytes((int)files.Length);
                 System.Text.Encoding _encode = System.Text.Encoding.GetEncoding("utf-8");
                 Base64Str = Convert.ToBase64String(filesByte);
-
-                files.Close();
-                files.Dispose();
-                br.Close();
-                br.Dispose();
             }
             catch (Exception ex)
             {
